@@ -1,0 +1,22 @@
+using Eltador.Rhino.Plugin.Materials;
+using Rhino;
+using Unity;
+using Unity.Resolution;
+
+namespace Eltador.Rhino.Plugin.DependencyInjection;
+
+public class FileFinderSessionFactory : IFileFinderSessionFactory
+{
+    private readonly IUnityContainer _container;
+
+    public FileFinderSessionFactory(IUnityContainer container)
+    {
+        _container = container;
+    }
+
+    public IFileFinderSession CreateSession(RhinoDoc doc)
+    {
+        return _container.Resolve<FileFinderSession>(
+            new DependencyOverride<RhinoDoc>(doc));
+    }
+}

@@ -1,0 +1,24 @@
+using System.Threading;
+using Eltador.Cad.RenderingSync;
+using Eltador.Rhino.Plugin.Rendering;
+using Unity;
+using Unity.Resolution;
+
+namespace Eltador.Rhino.Plugin.DependencyInjection;
+
+public class RhinoRenderingSessionFactory
+{
+    private readonly IUnityContainer _container;
+
+    public RhinoRenderingSessionFactory(IUnityContainer container)
+    {
+        _container = container;
+    }
+
+    public RhinoRenderingSession CreateRenderingSession(ILiveViewport liveViewport, CancellationToken cancellationToken)
+    {
+        return _container.Resolve<RhinoRenderingSession>(
+            new DependencyOverride<ILiveViewport>(liveViewport),
+            new DependencyOverride<CancellationToken>(cancellationToken));
+    }
+}

@@ -1,0 +1,67 @@
+using System;
+using System.Linq;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using Eltador.FileSystem;
+
+namespace Eltador.Rhino.Plugin.Materials
+{
+    /// <summary>
+    /// A tool to detect if an image has an alpha channel.
+    /// </summary>
+    public class AlphaMaskDetector : IAlphaMaskDetector
+    {
+        private static readonly PixelFormat[] PixelFormatsWithAlpha =
+        {
+            PixelFormats.Bgra32,
+            PixelFormats.Pbgra32,
+            PixelFormats.Prgba128Float,
+            PixelFormats.Rgba128Float,
+            PixelFormats.Rgba64,
+            PixelFormats.Indexed8,
+            PixelFormats.Indexed4
+        };
+
+        private readonly IFileSystemProvider _fileSystemProvider;
+        private readonly ILogger _logger;
+
+        public AlphaMaskDetector(IFileSystemProvider fileSystemProvider, ILogger logger)
+        {
+            _fileSystemProvider = fileSystemProvider;
+            _logger = logger;
+        }
+
+        public bool HasAlphaChannel(string filepath)
+        {
+            if (string.IsNullOrEmpty(filepath))
+            {
+                return false;
+            }
+
+            try
+            {
+                if (!_fileSystemProvider.Exists(filepath))
+                {
+                    return false;
+                }
+
+                using (var stream = _fileSystemProvider.OpenRead(filepath))
+                {
+                    var image = BitmapTools.Load(stream);
+
+                    return HasAlphaChannel(image);
+                }
+            }
+            catch (Exception e)
+            {
+                _logger.LogException(e, $"Could not load image file {filepath}", LogLevel.Debug);
+                return false;
+            }
+        }
+
+        private static bool HasAlphaChannel(BitmapSource source)
+        {
+            return PixelFormatsWithAlpha.Contains(source.Format);
+        }
+    }
+}

@@ -1,0 +1,21 @@
+/*
+ * Reports the host's fixed capabilities: every feature flag is false, and views are named with a
+ * localized string.
+ */
+using Eltador.Cad;
+using Eltador.Localization;
+
+namespace Eltador.Rhino.Plugin;
+
+public class RhinoConfiguration : ICadConfiguration
+{
+	public bool HasRpcSupport => false;
+
+	public bool IsBimSupported => false;
+
+	public string NameForViews => Localization.Rhino.View_Name;
+
+	public bool AllowCadInputDuringExport => false;
+
+	public bool AreMaterialPersistentIdsSupported => false;
+}
