@@ -232,7 +232,7 @@ public class EltadorRhinoPlugin : PlugIn
 	{
 		// The plugin instance itself is supplied as an override when resolving the toolbar
 		// deployment; the load reports success unless Deploy throws.
-		_serviceProvider.Resolve<ToolbarDeployment>(DependencyOverride.Create<PlugIn>(this)).Deploy();
+		_serviceProvider.Resolve<UserInterface.ToolbarDeployment>(DependencyOverride.Create<PlugIn>(this)).Deploy();
 		return LoadReturnCode.Success;
 	}
 

@@ -9,7 +9,7 @@ using Rhino;
 
 namespace Eltador.Rhino.Plugin;
 
-public class RhinoCadDispatcher : CadDispatcher
+public class RhinoCadDispatcher : global::Eltador.Threading.CadDispatcher
 {
 	private readonly DeferredAction _manualTrigger;
 

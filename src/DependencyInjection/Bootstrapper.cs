@@ -62,14 +62,14 @@ namespace Eltador.Rhino.Plugin.DependencyInjection
             container.RegisterInterfaceAndTypeSingleton<IRhinoApp, RhinoAppWrapper>();
             container.RegisterInterfaceAndTypeSingleton<IFeatureFlagProvider, FeatureFlagProvider>();
             container.RegisterInterfaceAndTypeSingleton<ICadConfiguration, RhinoConfiguration>();
-            container.RegisterInterfaceAndTypeSingleton<ICadLicense, RhinoLicense>();
+            container.RegisterInterfaceAndTypeSingleton<ICadLicense, UserInterface.RhinoLicense>();
             container.RegisterInterfaceAndTypeSingleton<ICadEnvironment, RhinoEnvironment>();
             container.RegisterInterfaceAndTypeSingleton<Cad.Assets.ICadAssets, Eltador.Rhino.Plugin.Assets.RhinoAssets>();
             container.RegisterInterfaceAndTypeSingleton<ICadSound, RhinoSound>();
-            container.RegisterInterfaceAndTypeSingleton<ICadUploadManagement, RhinoUploadManagement>();
-            container.RegisterInterfaceAndTypeSingleton<ICadSettings, RhinoSettings>();
-            container.RegisterInterfaceAndTypeSingleton<ICadFeedbackDialog, RhinoFeedbackDialog>();
-            container.RegisterInterfaceAndTypeSingleton<ICadAboutDialog, RhinoAboutDialog>();
+            container.RegisterInterfaceAndTypeSingleton<ICadUploadManagement, UserInterface.RhinoUploadManagement>();
+            container.RegisterInterfaceAndTypeSingleton<ICadSettings, UserInterface.RhinoSettings>();
+            container.RegisterInterfaceAndTypeSingleton<ICadFeedbackDialog, UserInterface.RhinoFeedbackDialog>();
+            container.RegisterInterfaceAndTypeSingleton<ICadAboutDialog, UserInterface.RhinoAboutDialog>();
             container.RegisterInterfaceAndTypeSingleton<ICadRenderingSync, Eltador.Rhino.Plugin.RenderingSync.RhinoRenderingSync>();
             // Both ICadDocuments and IRhinoDocuments map to the same RhinoDocuments class, as the
             // two view interfaces below map to RhinoViews. One implementation type therefore
@@ -254,7 +254,7 @@ namespace Eltador.Rhino.Plugin.DependencyInjection
         /// </summary>
         public IFileFinderSession CreateSession(global::Rhino.RhinoDoc doc)
         {
-            return _container.Resolve<FileFinderSession>(
+            return _container.Resolve<FileSystem.FileFinderSession>(
                 DependencyOverride.Create(doc)
             );
         }

@@ -1,6 +1,6 @@
 using Eltador.Rhino.Plugin.Materials;
 
-namespace Eltador.Rhino.Plugin.DependencyInjection;
+namespace Eltador.Rhino.Plugin.DependencyInjection.Legacy;
 
 public class RenderMaterialDependencies
 {

@@ -3,7 +3,7 @@ using Eltador.Rhino.Plugin.Materials;
 using Unity;
 using Unity.Resolution;
 
-namespace Eltador.Rhino.Plugin.DependencyInjection;
+namespace Eltador.Rhino.Plugin.DependencyInjection.Legacy;
 
 public class RhinoMaterialFactory : IRhinoMaterialFactory
 {

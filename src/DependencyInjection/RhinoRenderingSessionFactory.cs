@@ -4,7 +4,7 @@ using Eltador.Rhino.Plugin.Rendering;
 using Unity;
 using Unity.Resolution;
 
-namespace Eltador.Rhino.Plugin.DependencyInjection;
+namespace Eltador.Rhino.Plugin.Rendering;
 
 public class RhinoRenderingSessionFactory
 {

@@ -4,7 +4,7 @@ using Eltador.Rhino.Plugin.Views;
 using Unity;
 using Unity.Resolution;
 
-namespace Eltador.Rhino.Plugin.DependencyInjection;
+namespace Eltador.Rhino.Plugin.DependencyInjection.Legacy;
 
 public class RhinoViewFactory : IRhinoViewFactory
 {

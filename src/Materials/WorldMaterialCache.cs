@@ -67,7 +67,7 @@ namespace Eltador.Rhino.Plugin.Materials
         }
 
         public void MarkForAdd(uint meshInstanceId, ParsedRhinoMaterial parsedRhinoMaterial, IFileFinderSession session,
-            UnitSystem unitSystem)
+            UnitSystem unitSystem = default)
         {
             // A second MarkForAdd for the same instance appends to its existing list rather than
             // replacing it.

@@ -14,6 +14,7 @@ using SkiaSharp;
 
 namespace Eltador.Rhino.Plugin.Toolbar
 {
+    using Commands = global::Eltador.Localization.Commands;
     public class ToolbarGenerator
     {
         private const string ToolBarAssemblyLanguageGuid = "4d56ab9e-4287-48f5-ba0e-e3d544e7564b"; // Needs to be hardcoded

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Eltador.Cad;
 using Eltador.Cad.Views;
-using Eltador.Rhino.Plugin.Rendering;
+using Eltador.Rhino.Plugin.RenderingSync;
 using GlmSharp;
 using Rhino;
 using Rhino.Display;

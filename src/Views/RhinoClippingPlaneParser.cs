@@ -5,7 +5,9 @@
  */
 using System.Collections.Generic;
 using System.Linq;
+using Eltador.Cad;
 using Eltador.Cad.Base;
+using Eltador.Cad.Views;
 using Eltador.Rhino.Plugin.RenderingSync;
 using GlmSharp;
 using Rhino;
@@ -55,6 +57,20 @@ namespace Eltador.Rhino.Plugin.Views
 			}
 
 			return retList.ToArray();
+		}
+
+		public SectionPlane ParseClippingPlane(Plane nativeClippingPlane, UnitSystem modelUnitSystem)
+		{
+			var unitScale = RhinoMath.UnitScale(modelUnitSystem, UnitSystem.Meters);
+			var nativePosition = nativeClippingPlane.Origin.ToGlm();
+			var normal = -nativeClippingPlane.Normal.ToGlm();
+
+			var dist = dvec3.Dot(nativePosition, normal) * unitScale;
+
+			normal = RhinoGeometryParser.WorldRotation * normal;
+
+			var sectionPlane = new dvec4(normal.x, normal.y, normal.z, dist);
+			return new ExplicitSectionPlane{SectionPlane = sectionPlane};
 		}
 
 		static Plane ReverseDepthPlane(double depth, Plane originalClippingPlane)

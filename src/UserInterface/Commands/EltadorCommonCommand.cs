@@ -16,5 +16,11 @@ namespace Eltador.Rhino.Plugin.UserInterface.Commands
         }
 
         protected abstract Task RunCoreAsync(RhinoDoc doc, RunMode mode);
+
+        protected sealed override Result RunCore(RhinoDoc doc, RunMode mode)
+        {
+            _ = Task.Run(async () => await RunCoreAsync(doc, mode));
+            return Result.Success;
+        }
     }
 }
