@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using Eltador.Cad;
+using Eltador.Threading;
 using Unity;
 
 namespace Eltador.Rhino.Plugin
@@ -23,6 +24,16 @@ namespace Eltador.Rhino.Plugin
         public Task<T> InvokeAsync<T>(Func<T> action)
         {
             return _dispatcher.InvokeAsync(action).Task;
+        }
+
+        public Task InvokeAsync(Action action, DispatchSource source)
+        {
+            return InvokeAsync(action);
+        }
+
+        public Task<T> InvokeAsync<T>(Func<T> action, DispatchSource source)
+        {
+            return InvokeAsync(action);
         }
 
         public bool CheckAccess()

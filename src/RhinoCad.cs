@@ -21,7 +21,7 @@ namespace Eltador.Rhino.Plugin;
 /// created, checked or replaced here, so a null argument stays null and the set of services is
 /// fixed for the object's lifetime.
 /// </summary>
-public class RhinoCad(
+public partial class RhinoCad(
 	ICadConfiguration configuration,
 	ICadLicense license,
 	ICadEnvironment environment,

@@ -12,7 +12,7 @@ using Rhino;
 
 namespace Eltador.Rhino.Plugin;
 
-public sealed class RhinoEnvironment(
+public sealed partial class RhinoEnvironment(
 	ICadDispatcher dispatcher,
 	ILogger logger)
 	: CadEnvironment(dispatcher, logger)
@@ -22,6 +22,7 @@ public sealed class RhinoEnvironment(
 	/// below.
 	/// </summary>
 	private readonly IntPtr _hostWindowHandle = RhinoApp.MainWindowHandle();
+	private readonly ICadDispatcher _cadDispatcher = dispatcher;
 
 	public override HostCad HostCad => HostCad.Rhino;
 	public override string HostBrandName => Constants.Rhino.BrandName;

@@ -29,6 +29,30 @@ namespace Eltador.Rhino.Plugin
             }
         }
 
+        public static T ExecuteWithUndo<T>(RhinoDoc document, string name, Func<T> action, Action? onClosing,
+            Action? onUndoRedo)
+        {
+            var undoRecord = document.BeginUndoRecord(name);
+            try
+            {
+                if (onUndoRedo != null)
+                    document.AddCustomUndoEvent(name, OnUndoRedo);
+                return action.Invoke();
+            }
+            finally
+            {
+                onClosing?.Invoke();
+                document.EndUndoRecord(undoRecord);
+            }
+
+            void OnUndoRedo(object sender, global::Rhino.Commands.CustomUndoEventArgs e)
+            {
+                onUndoRedo.Invoke();
+                // Adding the handler again from within makes the redo of this step call it too.
+                e.Document.AddCustomUndoEvent(name, OnUndoRedo);
+            }
+        }
+
         public static void ExecuteWithUndo(RhinoDoc document, string undoText, Action change,
             Action<Exception>? handleException = null, Action? doFinally = null)
         {

@@ -79,6 +79,20 @@ namespace Eltador.Rhino.Plugin.Assets
             return definition;
         }
 
+        /// <summary>
+        /// A run of deletions, such as a purge, leads to one rescan of the document once the
+        /// current work on the dispatcher is done.
+        /// </summary>
+        private void RefreshAssetDefinitionsCache(RhinoDoc document)
+        {
+            if (_deleteTask is { IsCompleted: false })
+            {
+                return;
+            }
+
+            _deleteTask = _dispatcher.InvokeAsync(() => CacheAssetDefinitions(document));
+        }
+
         private void CacheAssetDefinitions(RhinoDoc document)
         {
             var definitions = EltadorAssetManager.GetAllAssetDefinitions(document);

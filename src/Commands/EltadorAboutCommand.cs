@@ -4,6 +4,8 @@ using Rhino.Commands;
 
 namespace Eltador.Rhino.Plugin.Commands
 {
+	using Eltador.Rhino.Plugin.UserInterface;
+
 	public class EltadorAboutCommand : EltadorCommonCommand
 	{
 		private readonly RhinoAboutDialog _aboutDialog;

@@ -6,9 +6,9 @@ namespace Eltador.Rhino.Plugin.Commands
 {
 	public class EltadorEnableOrDisableCameraSyncCommand : BaseCommand
 	{
-		private readonly Rendering.CurrentRenderingStateProvider _currentRenderingStateProvider;
+		private readonly RenderingSync.CurrentRenderingStateProvider _currentRenderingStateProvider;
 
-		public EltadorEnableOrDisableCameraSyncCommand(Rendering.CurrentRenderingStateProvider currentRenderingStateProvider)
+		public EltadorEnableOrDisableCameraSyncCommand(RenderingSync.CurrentRenderingStateProvider currentRenderingStateProvider)
 		{
 			_currentRenderingStateProvider = currentRenderingStateProvider;
 		}

@@ -6,9 +6,9 @@ namespace Eltador.Rhino.Plugin.Commands
 {
 	public class EltadorEnableOrDisableLiveUpdatesCommand : BaseCommand
 	{
-		private readonly Rendering.CurrentRenderingStateProvider _currentRenderingStateProvider;
+		private readonly RenderingSync.CurrentRenderingStateProvider _currentRenderingStateProvider;
 
-		public EltadorEnableOrDisableLiveUpdatesCommand(Rendering.CurrentRenderingStateProvider currentRenderingStateProvider)
+		public EltadorEnableOrDisableLiveUpdatesCommand(RenderingSync.CurrentRenderingStateProvider currentRenderingStateProvider)
 		{
 			_currentRenderingStateProvider = currentRenderingStateProvider;
 		}

@@ -4,6 +4,8 @@ using Rhino.Commands;
 
 namespace Eltador.Rhino.Plugin.Commands
 {
+	using Eltador.Rhino.Plugin.UserInterface;
+
 	public class EltadorOpenUploadsManagerCommand : EltadorCommonCommand
 	{
 		private readonly RhinoUploadManagement _uploadManagement;

@@ -6,10 +6,10 @@ namespace Eltador.Rhino.Plugin.Commands
 {
 	public class EltadorStartCommand : EltadorCommonCommand
 	{
-		private readonly Rendering.RhinoRenderingSync _renderingSync;
-		private readonly Rendering.CurrentRenderingStateProvider _renderingStateProvider;
+		private readonly RenderingSync.RhinoRenderingSync _renderingSync;
+		private readonly RenderingSync.CurrentRenderingStateProvider _renderingStateProvider;
 
-		public EltadorStartCommand(Rendering.RhinoRenderingSync renderingSync, Rendering.CurrentRenderingStateProvider renderingStateProvider)
+		public EltadorStartCommand(RenderingSync.RhinoRenderingSync renderingSync, RenderingSync.CurrentRenderingStateProvider renderingStateProvider)
 		{
 			_renderingSync = renderingSync;
 			_renderingStateProvider = renderingStateProvider;
@@ -21,7 +21,7 @@ namespace Eltador.Rhino.Plugin.Commands
 			return
 				!state.IsRunning
 				? _renderingSync.RequestStartRendererAsync()
-				: state.Session.ExecuteFullExportOnActiveDocumentAsync();
+				: state.Session.ExportViewportAsync();
 		}
 
 		public override string EnglishName { get; } = "EltadorStartCommand";

@@ -1,5 +1,6 @@
 using Eltador.Async;
 using Eltador.Base;
+using Eltador.Threading;
 using log4net.Appender;
 using log4net.Layout;
 using Rhino;

@@ -27,6 +27,7 @@ using Eltador.FileSystem;
 using Eltador.IO;
 using Eltador.Materials.Textures;
 using Eltador.Rhino.Plugin.Assets;
+using Eltador.Rhino.Plugin.Debugging;
 using Eltador.Rhino.Plugin.Documents;
 using Eltador.Rhino.Plugin.EmbeddedData;
 using Eltador.Rhino.Plugin.FileSystem;

@@ -2,6 +2,7 @@ using Eltador.Rhino.Plugin.Materials;
 using Rhino;
 using Unity;
 using Unity.Resolution;
+using IFileFinderSession = Eltador.Rhino.Plugin.FileSystem.IFileFinderSession;
 
 namespace Eltador.Rhino.Plugin.DependencyInjection.Legacy;
 

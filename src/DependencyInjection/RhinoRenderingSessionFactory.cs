@@ -1,6 +1,7 @@
 using System.Threading;
 using Eltador.Cad.RenderingSync;
 using Eltador.Rhino.Plugin.Rendering;
+using Eltador.Rhino.Plugin.RenderingSync;
 using Unity;
 using Unity.Resolution;
 
@@ -15,10 +16,10 @@ public class RhinoRenderingSessionFactory
         _container = container;
     }
 
-    public RhinoRenderingSession CreateRenderingSession(ILiveViewport liveViewport, CancellationToken cancellationToken)
+    public RhinoRenderingSession CreateRenderingSession(ISynchronizedLiveViewport liveViewport, CancellationToken cancellationToken)
     {
         return _container.Resolve<RhinoRenderingSession>(
-            new DependencyOverride<ILiveViewport>(liveViewport),
+            new DependencyOverride<ISynchronizedLiveViewport>(liveViewport),
             new DependencyOverride<CancellationToken>(cancellationToken));
     }
 }

@@ -32,6 +32,11 @@ namespace Eltador.Rhino.Plugin.Documents
         public bool IsClosed { get; private set; }
 
         /// <summary>
+        /// Wrappers of the document's named views; RhinoViews sets this when the document opens.
+        /// </summary>
+        public Views.RhinoDocumentViews Views { get; set; }
+
+        /// <summary>
         /// Nothing here clears the flag again, so VerifyAccess throws for this instance from then
         /// on.
         /// </summary>

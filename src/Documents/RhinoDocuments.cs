@@ -233,6 +233,45 @@ namespace Eltador.Rhino.Plugin.Documents
             return _documents.TryGetValue(doc.RuntimeSerialNumber, out rhinoDocument);
         }
 
+        /// <summary>
+        /// Position of the document in GetAllDocuments, or -1 when it is not registered.
+        /// </summary>
+        public int GetDocumentIndex(RhinoDocument rhinoDocument)
+        {
+            return Array.IndexOf(GetAllDocuments(), rhinoDocument);
+        }
+
+        public void InitializeActiveDocument(RhinoDoc rhinoDoc)
+        {
+            // A document that no event registered, such as one opened before the plugin loaded or
+            // a new one on macOS, is registered here like a new document. Activating it fires its
+            // open events.
+            if (!_documents.ContainsKey(rhinoDoc.RuntimeSerialNumber))
+            {
+                RhinoDocument newDocument = new(rhinoDoc);
+                _loadingDocuments.Add(rhinoDoc.RuntimeSerialNumber, newDocument);
+                _documents.Add(rhinoDoc.RuntimeSerialNumber, newDocument);
+            }
+
+            ProcessActiveDocumentChange(rhinoDoc);
+        }
+
+        private void RhinoDocOnEndSaveDocument(object sender, DocumentSaveEventArgs e)
+        {
+            // Only a save under another path renames the document; a plain save changes nothing.
+            if (!_documents.TryGetValue(e.Document.RuntimeSerialNumber, out var document)
+                || document.Filepath == e.Document.Path)
+            {
+                return;
+            }
+
+            document.UpdateFilepath();
+            _eventQueue.Invoke(DocumentRenamed, this, new DocumentRenamedEventArgs
+            {
+                Document = document
+            });
+        }
+
         public void ActivateDocument(RhinoDocument rhinoDocument)
         {
             // Only macOS allows explicit activation; every other platform gets

@@ -14,7 +14,7 @@ using Rhino;
 
 namespace Eltador.Rhino.Plugin.EmbeddedData
 {
-    public class RhinoEmbeddedDataObjects : ICadEmbeddedDataObjects
+    public partial class RhinoEmbeddedDataObjects : ICadEmbeddedDataObjects
     {
         private readonly EmbeddedDataObjectConfiguration _configuration;
         private readonly ICadDispatcher _dispatcher;

@@ -10,7 +10,7 @@ using Eltador.Exceptions.Developer;
 
 namespace Eltador.Rhino.Plugin.EmbeddedData
 {
-    public class RhinoEmbeddedDataObjectsForDocument : Disposable
+    public partial class RhinoEmbeddedDataObjectsForDocument : Disposable
     {
         protected override void Dispose(bool disposing)
         {

@@ -59,6 +59,11 @@ namespace Eltador.Rhino.Plugin.Materials
             }
         }
 
+        public bool HasAlphaChannel(Cad.Materials.TextureSource texture)
+        {
+            return HasAlphaChannel(((Cad.Materials.FilepathTextureSource)texture).Filepath);
+        }
+
         private static bool HasAlphaChannel(BitmapSource source)
         {
             return PixelFormatsWithAlpha.Contains(source.Format);

@@ -16,7 +16,7 @@ using Eltador.Cad.Materials;
 using Eltador.Materials;
 using GlmSharp;
 
-public class CadMaterialParser
+public partial class CadMaterialParser
 {
     /// <summary>
     /// Written to VideoPath whenever the albedo has no video texture.

@@ -32,7 +32,7 @@ namespace Eltador.Rhino.Plugin.Materials
     /// Holds no per-material state, so one instance can convert any number of materials; only the
     /// two injected services are kept.
     /// </summary>
-    public class EltadorRenderMaterialParser
+    public partial class EltadorRenderMaterialParser
     {
         /// <summary>
         /// Used only to report a version upgrade during ParseToCadMaterial.
@@ -232,7 +232,7 @@ namespace Eltador.Rhino.Plugin.Materials
         {
             if (renderMaterial.MaterialType == MaterialType.Default && renderMaterial.EmissiveStrength > 0)
             {
-                renderMaterial.MaterialType = MaterialType.SelfIlluminating;
+                renderMaterial.MaterialType = MaterialType.SelfIlluminated;
             }
         }
 
@@ -274,7 +274,7 @@ namespace Eltador.Rhino.Plugin.Materials
         /// <summary>
         /// Dispatches on MaterialType. Default and Clearcoat get full reflection with metallic; the
         /// others get basic reflection. Only Default uses the general transparency parser, Foliage
-        /// and SelfIlluminating use the mask parser, which returns null without a texture, and
+        /// and SelfIlluminated use the mask parser, which returns null without a texture, and
         /// Glass uses the glass parser. Water is built without textures or height. An unknown type
         /// throws ArgumentOutOfRangeException.
         /// </summary>
@@ -322,7 +322,7 @@ namespace Eltador.Rhino.Plugin.Materials
                     Reflection = ParseBasicReflectionSettings(renderMaterial, fileFinderSession),
                     CarpetSettings = ParseCarpetSettings(renderMaterial)
                 },
-                MaterialType.SelfIlluminating => new SelfIlluminatedMaterial()
+                MaterialType.SelfIlluminated => new SelfIlluminatedMaterial()
                 {
                     Name = GetMaterialName(renderMaterial),
                     Albedo = ParseAlbedoSettings(renderMaterial, fileFinderSession),
@@ -520,7 +520,7 @@ namespace Eltador.Rhino.Plugin.Materials
         }
 
         /// <summary>
-        /// Returns null when the transparency slot is inactive, so Foliage and SelfIlluminating
+        /// Returns null when the transparency slot is inactive, so Foliage and SelfIlluminated
         /// materials then have no transparency section.
         /// </summary>
         private MaskTextureTransparencySettings ParseMaskTransparencySettings(

@@ -6,6 +6,7 @@ using System.Linq;
 using Eltador.Base;
 using Eltador.Cad.Materials;
 using Eltador.FileSystem;
+using Eltador.Rhino.Plugin.FileSystem;
 
 using Rhino;
 

@@ -20,7 +20,7 @@ namespace Eltador.Rhino.Plugin.Materials
 	/// <summary>
 	/// Convenience methods for extracting data from Rhinos native <see cref="Material"/> representations in C#.
 	/// </summary>
-	public static class NativeMaterialExtensions
+	public static partial class NativeMaterialExtensions
 	{
 		/// <summary>
 		/// Compared against the lowercased material name, so the match ignores case and this

@@ -22,7 +22,7 @@ using Texture = Rhino.DocObjects.Texture;
 
 namespace Eltador.Rhino.Plugin.Materials
 {
-    public class NativeMaterialParser
+    public partial class NativeMaterialParser
     {
         /// <summary>
         /// Set by both public entry points and read whenever a texture file is located or checked

@@ -8,7 +8,7 @@ using Rhino.Render;
 
 namespace Eltador.Rhino.Plugin.Materials;
 
-public class RhinoMaterialParser
+public partial class RhinoMaterialParser
 {
     private readonly EltadorRenderMaterialParser _renderMaterialParser;
     private readonly NativeMaterialParser _nativeMaterialParser;

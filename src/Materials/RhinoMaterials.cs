@@ -15,7 +15,6 @@ using Eltador.Rhino.Plugin.Documents;
 using Eltador.Localization;
 using Eltador.Rhino.Plugin.DependencyInjection;
 using Eltador.Rhino.Plugin.RenderingSync;
-using Eltador.Rhino.Reporting.DataCollection.Convertors;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -164,6 +163,26 @@ namespace Eltador.Rhino.Plugin.Materials
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// The first change after a processed batch opens a new transaction and schedules its
+        /// processing once on the dispatcher, so all changes recorded until then form one batch.
+        /// </summary>
+        private RhinoTransactionPart<EltadorRenderMaterial> GetTransaction()
+        {
+            if (_currentTransaction == null)
+            {
+                _currentTransaction = new RhinoTransactionPart<EltadorRenderMaterial>();
+                _dispatcher.InvokeAsync(() =>
+                {
+                    var transaction = _currentTransaction;
+                    _currentTransaction = null;
+                    ProcessTransaction(transaction);
+                }, DispatchSource.Logic);
+            }
+
+            return _currentTransaction;
         }
 
         public bool AreMaterialEventsSupported => true;

@@ -1,4 +1,3 @@
-using Eltador.Rhino.Plugin.Func;
 using Rhino;
 using Rhino.Render;
 using System;
@@ -11,7 +10,7 @@ namespace Eltador.Rhino.Plugin.Materials
 
     public static class RhinoUndo
     {
-        public static void ExecuteWithUndo(RhinoDoc document, EltadorRenderMaterial toBeChanged, string undoText, Action change)
+        public static void ExecuteMaterialModificationWithUndo(RhinoDoc document, EltadorRenderMaterial toBeChanged, string undoText, Action change)
         {
             uint undoRecord = document.BeginUndoRecord(undoText);
             ContentUndoHelper undoHelper = document.CreateUndoHelper(undoText);

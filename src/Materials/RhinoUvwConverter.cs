@@ -9,7 +9,7 @@ using Rhino.Geometry;
 
 namespace Eltador.Rhino.Plugin.Materials
 {
-    public static class RhinoUvwConverter
+    public static partial class RhinoUvwConverter
     {
         /// <summary>
         /// Convert Rhino UVW transform to GLM dmat3.

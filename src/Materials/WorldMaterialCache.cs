@@ -17,7 +17,7 @@ using Rhino.Render;
 
 namespace Eltador.Rhino.Plugin.Materials
 {
-    public class WorldMaterialCache
+    public partial class WorldMaterialCache
     {
         private readonly IModifiableMaterialsCollection _materialsCollection;
         private readonly RhinoMaterialParser _materialParser;
@@ -59,6 +59,26 @@ namespace Eltador.Rhino.Plugin.Materials
             _addOrUpdate[id] = material;
         }
 
+        /// <summary>
+        /// Applies the pending removals, then the pending additions and updates, to the materials
+        /// collection and clears both. An id that was released and added again stays present.
+        /// </summary>
+        public void Flush()
+        {
+            foreach (var id in _remove)
+            {
+                _materialsCollection.Remove(id);
+            }
+
+            foreach (var entry in _addOrUpdate)
+            {
+                _materialsCollection.AddOrUpdate(entry.Key, entry.Value);
+            }
+
+            _remove.Clear();
+            _addOrUpdate.Clear();
+        }
+
         public WorldGraphMaterials GetWorldGraphMaterials()
         {
             // Reads only from the materials collection, so entries still pending in _addOrUpdate
@@ -67,7 +87,7 @@ namespace Eltador.Rhino.Plugin.Materials
         }
 
         public void MarkForAdd(uint meshInstanceId, ParsedRhinoMaterial parsedRhinoMaterial, IFileFinderSession session,
-            UnitSystem unitSystem = default)
+            UnitSystem unitSystem)
         {
             // A second MarkForAdd for the same instance appends to its existing list rather than
             // replacing it.

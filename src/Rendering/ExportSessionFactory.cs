@@ -1,4 +1,6 @@
+using Eltador.Rhino.Plugin.DependencyInjection;
 using Eltador.Rhino.Plugin.Documents;
+using Eltador.Rhino.Plugin.RenderingSync;
 using Unity;
 using Unity.Resolution;
 

@@ -4,6 +4,7 @@
  */
 using Eltador.Cad.Documents;
 using Eltador.Cad.RenderingSync;
+using Eltador.Rhino.Plugin.RenderingSync;
 
 namespace Eltador.Rhino.Plugin.Rendering;
 

@@ -12,7 +12,7 @@ using Eltador.Rhino.Plugin.Assets;
 using Rhino;
 using Rhino.Geometry;
 using GlmSharp;
-using static Rhino.Render.ChangeQueue;
+using Rhino.Render.ChangeQueue;
 using System.Linq;
 
 namespace Eltador.Rhino.Plugin.Rendering;

@@ -1,6 +1,5 @@
 using System;
 using Eltador.Cad.ExportedWorld;
-using Eltador.Rhino.Plugin.ExportedWorld;
 using Eltador.UnitConversion;
 using GlmSharp;
 using Rhino;

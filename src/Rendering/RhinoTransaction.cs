@@ -4,7 +4,6 @@ using System.Linq;
 using Eltador.Cad.Materials;
 using Eltador.Cad.RenderingSync;
 using Eltador.Rhino.Plugin.Documents;
-using Eltador.Rhino.Plugin.Logging;
 using Eltador.Rhino.Plugin.Materials;
 using Rhino;
 using Rhino.Commands;

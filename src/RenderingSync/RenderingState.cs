@@ -7,6 +7,7 @@
 using System;
 using Eltador.Cad.Documents;
 using Eltador.Cad.RenderingSync;
+using Eltador.Cad.Views;
 
 namespace Eltador.Rhino.Plugin.RenderingSync;
 
@@ -42,6 +43,10 @@ public sealed record RenderingState
     public ICadDocument? RenderedDocument { get; init; }
 
     public ISynchronizedLiveViewport? LiveViewport { get; init; }
+
+    public ICadView? ReportedView { get; init; }
+
+    public int CurrentDocumentIndex { get; init; }
 
     #endregion Viewport Properties
 

@@ -17,7 +17,7 @@ using Rhino.Render.ChangeQueue;
 
 namespace Eltador.Rhino.Plugin.Views
 {
-	public class RhinoClippingPlaneParser
+	public partial class RhinoClippingPlaneParser
 	{
 		public dvec4 ParseNativePlaneToEltadorPlane(Plane nativeSectionPlane, UnitSystem modelUnitSystem)
 		{

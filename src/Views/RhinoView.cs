@@ -23,7 +23,7 @@ using IExportSession = Eltador.Rhino.Plugin.RenderingSync.IExportSession;
 
 namespace Eltador.Rhino.Plugin.Views
 {
-	public class RhinoView : ICadView
+	public partial class RhinoView : ICadView
 	{
 		/// <summary>
 		/// This is the limit checked by RhinoViews.ValidateViewNameAsync.
@@ -131,7 +131,7 @@ namespace Eltador.Rhino.Plugin.Views
 
 		public async Task<SunPosition> GetSunPositionAsync()
 		{
-			return await _dispatcher.InvokeAsync(() =>
+			return await _dispatcher.InvokeAsync<SunPosition>(() =>
 			{
 				VerifyAccess();
 				// After the access check, this always returns null.

@@ -6,6 +6,7 @@
 using Eltador.Async;
 using Eltador.Localization;
 using Eltador.Rhino.Plugin.RenderingSync;
+using Eltador.Threading;
 using Rhino;
 using Rhino.Commands;
 

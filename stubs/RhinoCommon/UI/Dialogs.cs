@@ -1,0 +1,34 @@
+// Stand-in for RhinoCommon's dialogs (Rhino.UI.Dialogs, ShowMessageButton, ShowMessageIcon): a message box printed to standard output.
+namespace Rhino.UI
+{
+	public static class Dialogs
+	{
+		public static void ShowMessage(string message, string title) =>
+			ShowMessage(message, title, ShowMessageButton.OK, ShowMessageIcon.None);
+
+		public static void ShowMessage(string message, string title, ShowMessageButton buttons, ShowMessageIcon icon) =>
+			RhinoApp.WriteLine(icon == ShowMessageIcon.None ? $"[{title}] {message}" : $"[{title}] ({icon}) {message}");
+	}
+
+	public enum ShowMessageButton
+	{
+		OK = 0,
+	}
+
+	public enum ShowMessageIcon
+	{
+		None = 0,
+		Error = 16,
+	}
+}
+
+// The plug-in's old rendering files import these namespaces without using a type from them.
+namespace Rhino.UI.Controls
+{
+	internal static class NamespaceMarker { }
+}
+
+namespace Rhino.UI.QuickAccess
+{
+	internal static class NamespaceMarker { }
+}
