@@ -11,7 +11,7 @@ namespace Eltador.Rhino.Plugin.Materials
     /// </summary>
     public class AlphaMaskDetector : IAlphaMaskDetector
     {
-        private static readonly PixelFormat[] PixelFormatsWithAlpha =
+        private static PixelFormat[] PixelFormatsWithAlpha => new[]
         {
             PixelFormats.Bgra32,
             PixelFormats.Pbgra32,

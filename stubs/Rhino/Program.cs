@@ -1,5 +1,5 @@
-// Stand-in for the Rhino application: loads the plug-ins beside the program, opens a document, then runs the lines of
-// standard input as commands while its main thread plays Rhino's UI thread (the InvokeOnUiThread queue and Idle).
+// Stand-in for the Rhino application: loads the plug-in beside it, opens a document and runs input lines as commands.
+// Its main thread plays Rhino's UI thread: it runs the InvokeOnUiThread queue and raises Idle.
 // Usage: mono Rhino.exe [document]
 // Input lines: a plug-in command's English name; _Open path; _Save [path]; _New; _Import path; _Delete name;
 // _NamedView name; _Undo; _Redo; _Exit. Empty lines and lines starting with '#' are skipped.
@@ -33,12 +33,13 @@ internal static class Program
 
 		RhinoApp.WriteLine($"Rhino stand-in {RhinoApp.Version}");
 		LoadPlugIns();
-		Pump();
+		Settle(TimeSpan.FromMilliseconds(250));
 
 		if (args.Length > 0)
 			OpenDocument(args[0]);
 		else
 			RhinoDoc.Create(null);
+		Settle(TimeSpan.FromMilliseconds(250));
 
 		while (true)
 		{
@@ -54,11 +55,12 @@ internal static class Program
 				continue;
 			if (!Execute(text))
 				break;
+			Settle(TimeSpan.FromMilliseconds(250));
 		}
 
-		Finish();
+		Settle(TimeSpan.FromMilliseconds(500));
 		RhinoDoc.ActiveDoc?.Close();
-		Finish();
+		Settle(TimeSpan.FromMilliseconds(500));
 		foreach (var plugIn in PlugIn.Loaded.AsEnumerable().Reverse().ToList())
 		{
 			try
@@ -269,12 +271,12 @@ internal static class Program
 		}
 	}
 
-	/// <summary>Keeps the UI loop turning until no UI-thread work has come for half a second (at most a minute).</summary>
-	private static void Finish()
+	/// <summary>Keeps the UI loop turning until no UI-thread work has come for the quiet time (at most a minute).</summary>
+	private static void Settle(TimeSpan quietTime)
 	{
 		var total = Stopwatch.StartNew();
 		var quiet = Stopwatch.StartNew();
-		while (quiet.ElapsedMilliseconds < 500 && total.Elapsed < TimeSpan.FromMinutes(1))
+		while (quiet.Elapsed < quietTime && total.Elapsed < TimeSpan.FromMinutes(1))
 		{
 			if (RhinoApp.HasUiWork)
 				quiet.Restart();

@@ -1,4 +1,5 @@
-// Stand-in for RhinoCommon's plug-in base (Rhino.PlugIns.PlugIn, PersistentSettings, PlugInLoadTime, LoadReturnCode): load, commands, shutdown and document data hooks that the host program drives, and settings kept in a file between runs.
+// Stand-in for RhinoCommon's plug-in and command bases (Rhino.PlugIns.PlugIn, PersistentSettings; Rhino.Commands.Command, Result, RunMode, CustomUndoEventArgs).
+// The host program drives load, commands, shutdown and document data through internal hooks; settings are kept in a file between runs.
 using System.IO;
 using System.Reflection;
 using Rhino.Commands;

@@ -1,5 +1,5 @@
-// Stand-in for Rhino's .3dm reading and writing: the stand-in's own plain text document format, which a person can
-// write by hand. Format (see stubs/Rhino/samples/house.txt):
+// Stand-in for Rhino's .3dm reading and writing: the stand-in's own plain text document format, writable by hand.
+// Format (see stubs/Rhino/samples/house.txt):
 //   A record is a line "keyword [name] key=value ..." (keys as written here, in lower case). Lines indented below a record belong to it. '#' starts a comment
 //   line. Tokens are separated by blanks; "double quotes" keep blanks (\" and \\ inside). Vectors and colours are
 //   comma-separated numbers without blanks: 1,2,3.
@@ -10,13 +10,14 @@
 //   bitmap "tex/oak.png"                                     path relative to the document's folder
 //   rendermaterial "Oak" id=oak type=pbr                     type: pbr, double-sided, bitmap, mask, multiply, a type id
 //     field pbr-base-color color=200,150,100                   or a RenderContent class name; fields: int= double= float=
-//     child pbr-base-color type=bitmap on=true amount=100      bool= string= color=r,g,b[,a] vector2=x,y
+//     child pbr-base-color type=bitmap on=true amount=100      bool= string= color=r,g,b[,a] vector2=x,y; an empty slot:
+//                                                              slot <name> on= amount=
 //       field filename string="tex/oak.png"
 //       mapping projection=MappingChannel repeat=2,2,1 rotation=0,0,0 locked=true
 //   material "Red paint" id=red diffuse=200,30,30 transparency=0 shine=128 reflectivity=0.1 ior=1.5 render=oak
 //     texture Bitmap file="tex/brick.png" enabled=true      (Bitmap, Bump, Transparency, PBR_Roughness, Emap)
 //   layer "Walls" material=red visible=true current=true
-//   mesh "Floor" layer=Walls material=red visible=true
+//   mesh "Floor" layer=Walls material=red visible=true     (objects may carry id=<guid>, kept unless already in use)
 //     v 0,0,0 10,0,0 10,10,0 0,10,0                          vertices; f: faces (3 or 4 vertex indices); n: normals
 //     f 0,1,2,3                                              (computed when absent); uv: texture coordinates
 //     user key=value                                         object (attribute) user strings
@@ -479,7 +480,9 @@ internal sealed class DocumentFile
 			{
 				case "field": SetField(content, child); break;
 				case "child":
-					content.SetChild(ReadContent(child), child.Name);
+				case "slot":
+					if (child.Keyword == "child")
+						content.SetChild(ReadContent(child), child.Name);
 					content.SetChildSlotOn(child.Name, Bool(child, "on", true), RenderContent.ChangeContexts.Program);
 					content.SetChildSlotAmount(child.Name, Number(child, "amount", 100), RenderContent.ChangeContexts.Program);
 					break;
@@ -489,7 +492,7 @@ internal sealed class DocumentFile
 					texture.SetRepeat(Vector(child, "repeat", new Vector3d(1, 1, 1)), RenderContent.ChangeContexts.Program);
 					texture.SetRotation(Vector(child, "rotation", new Vector3d(0, 0, 0)), RenderContent.ChangeContexts.Program);
 					break;
-				default: throw new FileFormatException(child, "a render content holds field, child and (textures) mapping records");
+				default: throw new FileFormatException(child, "a render content holds field, child, slot and (textures) mapping records");
 			}
 		}
 		return content;
@@ -548,7 +551,10 @@ internal sealed class DocumentFile
 	private RhinoObject ReadObject(Record record, object context)
 	{
 		var resolve = context as Context;
-		var attributes = new ObjectAttributes { ObjectId = Guid.NewGuid(), Visible = Bool(record, "visible", true) };
+		var id = record.Get("id") is { } idText ? Guid.TryParse(idText, out var parsed) ? parsed : throw new FileFormatException(record, "id is not a guid") : Guid.Empty;
+		if (id == Guid.Empty || resolve?.Doc.Objects.FindId(id) != null)
+			id = Guid.NewGuid();
+		var attributes = new ObjectAttributes { ObjectId = id, Visible = Bool(record, "visible", true) };
 		attributes.Name = record.Keyword == "instance" ? record.Get("name") ?? "" : record.Name;
 		if (record.Get("layer") is { } layer && resolve != null)
 			attributes.LayerIndex = resolve.LayerIndex(record, layer);
@@ -782,11 +788,7 @@ internal sealed class DocumentFile
 		File.WriteAllText(path, w.ToString());
 	}
 
-	/// <summary>
-	/// Writes a render content's type and fields. Its child slots and a texture's mapping are not written yet: that needs
-	/// read access from Rhino.Render (for helper "render": an internal RenderContent.ChildSlots listing slot name, child,
-	/// on and amount, and internal getters of a RenderTexture's projection, repeat lock, repeat and rotation).
-	/// </summary>
+	/// <summary>Writes a render content: its type, fields, child slots (with their children) and a texture's mapping.</summary>
 	private static void WriteContent(StringBuilder w, string keyword, RenderContent content, string head, string indent)
 	{
 		var alias = ContentAliases.FirstOrDefault(a => a.Id == content.TypeId).Alias;
@@ -807,13 +809,23 @@ internal sealed class DocumentFile
 			};
 			w.AppendLine($"{indent}  field {Q(field.Name)} {value}");
 		}
+		foreach (var slot in content.ChildSlots)
+		{
+			var state = $"on={B(slot.On)} amount={N(slot.Amount)}";
+			if (slot.Child != null)
+				WriteContent(w, "child", slot.Child, $"{Q(slot.Name)} {state}" + (slot.Child.Name.Length > 0 ? $" name={Q(slot.Child.Name)}" : ""), indent + "  ");
+			else
+				w.AppendLine($"{indent}  slot {Q(slot.Name)} {state}");
+		}
+		if (content is RenderTexture texture)
+			w.AppendLine($"{indent}  mapping projection={texture.ProjectionMode} repeat={V(texture.Repeat)} rotation={V(texture.Rotation)} locked={B(texture.RepeatLocked)}");
 	}
 
 	private static void WriteObject(StringBuilder w, RhinoDoc doc, RhinoObject obj, string indent)
 	{
 		var a = obj.Attributes;
 		var layer = a.LayerIndex >= 0 && a.LayerIndex < doc.Layers.Count ? doc.Layers[a.LayerIndex].Name : doc.Layers[0].Name;
-		var common = $"layer={Q(layer)} visible={B(a.Visible)}" + (a.MaterialIndex >= 0 ? $" material=m{a.MaterialIndex}" : "");
+		var common = $"id={obj.Id} layer={Q(layer)} visible={B(a.Visible)}" + (a.MaterialIndex >= 0 ? $" material=m{a.MaterialIndex}" : "");
 		switch (obj)
 		{
 			case MeshObject meshObject:

@@ -1,6 +1,6 @@
-// Stand-in for RhinoCommon's document (Rhino.RhinoDoc): an in-memory document with its tables, undo records, and the
-// static document and table events, raised by real table edits and by new/open/import/save/close. Documents are read
-// from and written to the stand-in's own text format (see DocumentFile).
+// Stand-in for RhinoCommon's document (Rhino.RhinoDoc): an in-memory document with tables, undo records and static events.
+// The events are raised by real table edits and by new/open/import/save/close. Documents are read from and written to
+// the stand-in's own text format (see DocumentFile).
 using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.DocObjects.Tables;

@@ -38,7 +38,11 @@ public class CadDispatcher : ICadDispatcher
     public Task<T> InvokeAsync<T>(Func<T> func, DispatchSource source)
     {
         var guardedAction = new GuardedAction<T>(func, source);
-        Stage(guardedAction);
+        // On the UI thread the work runs at once: that thread may be blocked waiting for it (e.g. at shutdown).
+        if (CheckAccess())
+            guardedAction.Invoke();
+        else
+            Stage(guardedAction);
         return guardedAction.Task;
     }
 

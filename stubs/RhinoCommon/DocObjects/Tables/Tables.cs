@@ -23,18 +23,14 @@ namespace Rhino.DocObjects.Tables
 			return name;
 		}
 
-		/// <summary>Makes a block of one geometry; the geometry is moved so that the base point lands on the origin.</summary>
+		/// <summary>Makes a block of one mesh; the mesh is moved so that the base point lands on the origin.</summary>
 		public int Add(string name, string description, Point3d basePoint, GeometryBase geometry, ObjectAttributes attributes)
 		{
 			geometry = geometry.Duplicate();
 			geometry.Transform(Transform.Translation(-basePoint.X, -basePoint.Y, -basePoint.Z));
-			RhinoObject obj = geometry switch
-			{
-				Mesh mesh => new MeshObject(mesh, _doc.Objects.PrepareAttributes(attributes)),
-				Light light => new LightObject(light, _doc.Objects.PrepareAttributes(attributes)),
-				_ => null,
-			};
-			return obj == null ? -1 : Add(name, description, new[] { obj });
+			if (geometry is not Mesh mesh)
+				return -1;
+			return Add(name, description, new RhinoObject[] { new MeshObject(mesh, _doc.Objects.PrepareAttributes(attributes)) });
 		}
 
 		/// <summary>Makes a block of the given (not yet added) objects.</summary>
