@@ -220,6 +220,7 @@ public class EltadorRhinoPlugin : PlugIn
 		RegisterCommand(_serviceProvider.Resolve<EltadorEnableOrDisableLiveUpdatesCommand>());
 		RegisterCommand(_serviceProvider.Resolve<EltadorOpenMaterialEditorCommand>());
 		RegisterCommand(_serviceProvider.Resolve<EltadorUserAreaCommand>());
+		RegisterCommand(_serviceProvider.Resolve<EltadorDeletePreviewPicturesCommand>());
 
 		// Platform and version checks make the command set differ: macOS gets the open-document
 		// command, and Windows the live link start command.
@@ -234,6 +235,7 @@ public class EltadorRhinoPlugin : PlugIn
 	{
 		// The plugin instance itself is supplied as an override when resolving the toolbar
 		// deployment; the load reports success unless Deploy throws.
+		global::Rhino.Render.RenderContent.RegisterContent(this);
 		_serviceProvider.Resolve<UserInterface.ToolbarDeployment>(DependencyOverride.Create<PlugIn>(this)).Deploy();
 		return LoadReturnCode.Success;
 	}

@@ -47,9 +47,9 @@ namespace Eltador.Rhino.Plugin.Materials
 
                 using (var stream = _fileSystemProvider.OpenRead(filepath))
                 {
-                    var image = BitmapTools.Load(stream);
-
-                    return HasAlphaChannel(image);
+                    // The image types are only touched in the method called here, so that a missing
+                    // imaging library fails inside this try.
+                    return HasAlphaChannel(stream);
                 }
             }
             catch (Exception e)
@@ -64,8 +64,9 @@ namespace Eltador.Rhino.Plugin.Materials
             return HasAlphaChannel(((Cad.Materials.FilepathTextureSource)texture).Filepath);
         }
 
-        private static bool HasAlphaChannel(BitmapSource source)
+        private static bool HasAlphaChannel(System.IO.Stream stream)
         {
+            var source = BitmapTools.Load(stream);
             return PixelFormatsWithAlpha.Contains(source.Format);
         }
     }

@@ -61,12 +61,12 @@ namespace Eltador.Rhino.Plugin.Materials
 
         #region Legacy fields definitions
         /// <summary>
-        /// Both material type fields start as Phong, which both encodings store as 0. Internal
+        /// Both material type fields start as Default, which both encodings store as 0. Internal
         /// static fields count as non-public to reflection, so the static constructor collects
         /// these two as well.
         /// </summary>
-        internal static readonly RenderMaterialFieldDefinition<int> MaterialTypeDefinitionV4 = new RenderMaterialFieldDefinition<int>("MaterialType", SerializeMaterialTypeV4(MaterialType.Phong));
-        internal static readonly RenderMaterialFieldDefinition<int> MaterialTypeDefinitionV5 = new RenderMaterialFieldDefinition<int>("MaterialTypeV5", SerializeMaterialType(MaterialType.Phong));
+        internal static readonly RenderMaterialFieldDefinition<int> MaterialTypeDefinitionV4 = new RenderMaterialFieldDefinition<int>("MaterialType", SerializeMaterialTypeV4(MaterialType.Default));
+        internal static readonly RenderMaterialFieldDefinition<int> MaterialTypeDefinitionV5 = new RenderMaterialFieldDefinition<int>("MaterialTypeV5", SerializeMaterialType(MaterialType.Default));
 
         // Start - Note [PBR-Defaults]
         private static readonly RenderMaterialFieldDefinition<Color> DiffuseColorDefinition = new RenderMaterialFieldDefinition<Color>("DiffuseColor", MaterialConstants.AlbedoColorFallback.ToSolidDrawingColor());
@@ -252,8 +252,8 @@ namespace Eltador.Rhino.Plugin.Materials
                 int serializedV5 = SerializeMaterialType(value);
                 MaterialTypeDefinitionV5.SetTypedValue(this, serializedV5);
 
-                // Terrain writes 7 to the V5 field but 0 to the V4 field, so code that reads only
-                // V4 sees Phong.
+                // Glass writes 7 to the V5 field but 0 to the V4 field, so code that reads only
+                // V4 sees Default.
                 int serializedV4 = SerializeMaterialTypeV4(value);
                 MaterialTypeDefinitionV4.SetTypedValue(this, serializedV4);
             }
@@ -518,21 +518,21 @@ namespace Eltador.Rhino.Plugin.Materials
         {
             switch (materialType)
             {
-                case MaterialType.Phong:
+                case MaterialType.Default:
                     return 0;
-                case MaterialType.PhysicallyBased:
+                case MaterialType.Grass:
                     return 1;
-                case MaterialType.Glass:
-                    return 2;
                 case MaterialType.Water:
+                    return 2;
+                case MaterialType.Foliage:
                     return 3;
-                case MaterialType.Glazing:
+                case MaterialType.Clearcoat:
                     return 4;
-                case MaterialType.Label:
+                case MaterialType.Carpet:
                     return 5;
-                case MaterialType.Video:
+                case MaterialType.SelfIlluminated:
                     return 6;
-                case MaterialType.Terrain:
+                case MaterialType.Glass:
                     return 7;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(materialType), materialType, null);
@@ -540,29 +540,29 @@ namespace Eltador.Rhino.Plugin.Materials
         }
 
         /// <summary>
-        /// This matches the V5 mapping for every type except Terrain, so no value written by it
-        /// ever reads back as Terrain.
+        /// This matches the V5 mapping for every type except Glass, so no value written by it
+        /// ever reads back as Glass.
         /// </summary>
         private static int SerializeMaterialTypeV4(MaterialType materialType)
         {
             switch (materialType)
             {
-                case MaterialType.Phong:
+                case MaterialType.Default:
                     return 0;
-                case MaterialType.PhysicallyBased:
+                case MaterialType.Grass:
                     return 1;
-                case MaterialType.Glass:
-                    return 2;
                 case MaterialType.Water:
+                    return 2;
+                case MaterialType.Foliage:
                     return 3;
-                case MaterialType.Glazing:
+                case MaterialType.Clearcoat:
                     return 4;
-                case MaterialType.Label:
+                case MaterialType.Carpet:
                     return 5;
-                case MaterialType.Video:
+                case MaterialType.SelfIlluminated:
                     return 6;
-                case MaterialType.Terrain:
-                    // Terrain is stored as Phong in the V4 field.
+                case MaterialType.Glass:
+                    // Glass is stored as Default in the V4 field.
                     return 0;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(materialType), materialType, null);
@@ -578,21 +578,21 @@ namespace Eltador.Rhino.Plugin.Materials
             switch (materialType)
             {
                 case 0:
-                    return MaterialType.Phong;
+                    return MaterialType.Default;
                 case 1:
-                    return MaterialType.PhysicallyBased;
+                    return MaterialType.Grass;
                 case 2:
-                    return MaterialType.Glass;
-                case 3:
                     return MaterialType.Water;
+                case 3:
+                    return MaterialType.Foliage;
                 case 4:
-                    return MaterialType.Glazing;
+                    return MaterialType.Clearcoat;
                 case 5:
-                    return MaterialType.Label;
+                    return MaterialType.Carpet;
                 case 6:
-                    return MaterialType.Video;
+                    return MaterialType.SelfIlluminated;
                 case 7:
-                    return MaterialType.Terrain;
+                    return MaterialType.Glass;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(materialType), materialType, null);
             }
@@ -600,7 +600,7 @@ namespace Eltador.Rhino.Plugin.Materials
         
         /// <summary>
         /// Copies the raw V4 integer into the V5 field unchanged and leaves the V4 field as it is.
-        /// A Terrain material upgraded this way becomes Phong, since its V4 field holds 0.
+        /// A Glass material upgraded this way becomes Default, since its V4 field holds 0.
         /// </summary>
         public void UpgradeMaterialTypeV4ToV5()
         {

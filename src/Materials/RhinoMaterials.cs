@@ -66,6 +66,7 @@ namespace Eltador.Rhino.Plugin.Materials
             // The content events are static on RenderContent and fire for every document, so the
             // handlers sort them by document themselves.
             AddEventBindings();
+            RhinoDoc.BeginOpenDocument += OnBeginOpenDocument;
 
             documents.DocumentOpening += OnDocumentOpening;
             documents.DocumentClosing += OnDocumentClosing;
@@ -174,12 +175,14 @@ namespace Eltador.Rhino.Plugin.Materials
             if (_currentTransaction == null)
             {
                 _currentTransaction = new RhinoTransactionPart<EltadorRenderMaterial>();
-                _dispatcher.InvokeAsync(() =>
+                // Staged from the thread pool, because on the UI thread the dispatcher would run the
+                // work at once, before the change that opened the transaction is recorded.
+                Task.Run(() => _dispatcher.InvokeAsync(() =>
                 {
                     var transaction = _currentTransaction;
                     _currentTransaction = null;
                     ProcessTransaction(transaction);
-                }, DispatchSource.Logic);
+                }, DispatchSource.Logic));
             }
 
             return _currentTransaction;
@@ -406,6 +409,8 @@ namespace Eltador.Rhino.Plugin.Materials
             // top-level Eltador material plus the Eltador children of any document material.
             // ToDictionary throws ArgumentException if one id appears twice.
             var rhinoDocument = (RhinoDocument)e.Document;
+            // Bound again after OnBeginOpenDocument unbound them while the file was read.
+            AddEventBindings();
             _allMaterials[rhinoDocument] = rhinoDocument.Document.RenderMaterials
                 .SelectMany(x => GetMaterialDocumentPairs(x, rhinoDocument))
                 .ToDictionary(x => x.guid, x => x.material);

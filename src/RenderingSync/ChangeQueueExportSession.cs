@@ -298,6 +298,18 @@ namespace Eltador.Rhino.Plugin.RenderingSync
         }
 
         /// <summary>
+        /// The base queue reports queued changes here; OnIdle flushes them on the dispatcher, and
+        /// only one such call is pending at a time.
+        /// </summary>
+        protected override void NotifyEndUpdates()
+        {
+            if (_flushTask == null || _flushTask.IsCompleted)
+            {
+                _flushTask = _dispatcher.InvokeAsync(OnIdle, DispatchSource.Logic);
+            }
+        }
+
+        /// <summary>
         /// While a batch is open the flush is skipped, and the changes stay queued until the
         /// context is disposed.
         /// </summary>

@@ -95,9 +95,9 @@ namespace Eltador.Rhino.Plugin.Views
 					viewProperties.Camera,
 					viewProperties.SunPosition);
 
-				// Name changes only when the editor reports the name as unlocked. Otherwise the
+				// Name changes only when the editor reports the name as set. Otherwise the
 				// old name is kept, and later lookups still find the view.
-				if (result.Contains((ViewProperty.Name, ViewPropertySetResult.Unlock)))
+				if (result.Contains((ViewProperty.Name, ViewPropertySetResult.SetOk)))
 				{
 					// Update name in case name has changed.
 					Name = newName;
@@ -171,7 +171,7 @@ namespace Eltador.Rhino.Plugin.Views
 				using var viewportInfo = new RhinoViewport();
 
 				// The diff aggregation context stays open until the lambda returns.
-				using var providerSession = _renderingStateProvider.CurrentState.Session.OpenDiffAggregationContext();
+				using var providerSession = _renderingStateProvider.CurrentState.Session?.OpenDiffAggregationContext();
 
 				// Apply view's viewport to the temporary viewport.
 				doc.Document.NamedViews.Restore(GetViewIndex(), viewportInfo);

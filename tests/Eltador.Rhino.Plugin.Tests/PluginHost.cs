@@ -18,12 +18,15 @@ public static class PluginHost
 
 	static PluginHost()
 	{
-		Plugin = new EltadorRhinoPlugin(Consumer, NullLoggerFactory.Instance, null, null);
+		Plugin = new EltadorRhinoPlugin(Consumer, NullLoggerFactory.Instance, null, provider => Services = provider);
 		Plugin.Load(out _);
 		Pump();
 	}
 
 	public static EltadorRhinoPlugin Plugin { get; }
+
+	/// <summary>The plug-in's service container, for what the host cannot reach (a command not registered on this platform).</summary>
+	public static IServiceProvider Services { get; private set; } = null!;
 
 	public static ICad Cad => Consumer.Cad!;
 

@@ -1,5 +1,5 @@
 // Stand-in for RhinoCommon's built-in content type ids (Rhino.Render.ContentUuids) and the factory that makes a
-// built-in content from its type id (Rhino.Render.RenderContentType). The ids are the stand-in's own.
+// built-in or registered content from its type id (Rhino.Render.RenderContentType). The ids are the stand-in's own.
 namespace Rhino.Render;
 
 public static class ContentUuids
@@ -18,7 +18,7 @@ public static class ContentUuids
 
 public class RenderContentType
 {
-	/// <summary>A new, free-standing content of a built-in type; null for an unknown id.</summary>
+	/// <summary>A new, free-standing content of a built-in or registered type; null for an unknown id.</summary>
 	public static RenderContent NewContentFromTypeId(Guid typeId)
 	{
 		if (typeId == ContentUuids.PhysicallyBasedMaterialType)
@@ -31,6 +31,7 @@ public class RenderContentType
 			return new MaskRenderTexture();
 		if (typeId == ContentUuids.MultiplyTextureType)
 			return new MultiplyRenderTexture();
-		return null;
+		var registered = RenderContent.RegisteredTypes.FirstOrDefault(t => t.GUID == typeId);
+		return registered == null ? null : (RenderContent)Activator.CreateInstance(registered);
 	}
 }

@@ -56,10 +56,26 @@ public abstract class RenderContent
 	public static event EventHandler<RenderContentChangedEventArgs> ContentChanged;
 	public static event EventHandler<RenderContentFieldChangedEventArgs> ContentFieldChanged;
 
-	/// <summary>Makes a content of the type through its public parameterless constructor; a material is added to the document.</summary>
+	/// <summary>The content classes that plug-ins registered, which the host can make by their type id.</summary>
+	private static readonly List<Type> Registered = new();
+
+	internal static IEnumerable<Type> RegisteredTypes => Registered;
+
+	/// <summary>Registers the plug-in assembly's public, concrete content classes that have a parameterless constructor;
+	/// answers those newly registered.</summary>
+	public static Type[] RegisterContent(PlugIns.PlugIn plugin)
+	{
+		var types = plugin.Assembly.GetExportedTypes()
+			.Where(t => typeof(RenderContent).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null && !Registered.Contains(t))
+			.ToArray();
+		Registered.AddRange(types);
+		return types;
+	}
+
+	/// <summary>Makes a content of a built-in or registered type (null for any other); a material is added to the document.</summary>
 	public static RenderContent Create(Type type, ShowContentChooserFlags flags, RhinoDoc doc)
 	{
-		var content = (RenderContent)Activator.CreateInstance(type);
+		var content = RenderContentType.NewContentFromTypeId(type.GUID);
 		if (doc != null && content is RenderMaterial material)
 			doc.RenderMaterials.Add(material);
 		return content;

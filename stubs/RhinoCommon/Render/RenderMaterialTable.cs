@@ -1,6 +1,6 @@
 // Stand-in for RhinoCommon's document render materials (Rhino.Render.RenderMaterialTable): the top-level render materials
 // of a document. Adding and removing raise RenderContent.ContentAdded / ContentDeleting / ContentDeleted and the
-// document's RenderMaterialsTableEvent.
+// document's RenderMaterialsTableEvent; inside an undo record, undoing the step reverts them.
 using System.Collections;
 
 namespace Rhino.Render;
@@ -25,7 +25,11 @@ public sealed class RenderMaterialTable : IEnumerable<RenderMaterial>
 			return false;
 		_materials.Add(material);
 		material.Attach(Document);
+		Document.RecordUndo(() => Remove(material));
+		// A change that a ContentAdded handler makes (a new name, say) is reported once the add is complete.
+		material.BeginChange(RenderContent.ChangeContexts.Program);
 		RenderContent.RaiseAdded(material, Document);
+		material.EndChange();
 		Document.OnRenderMaterialsTableEvent(new RhinoDoc.RenderContentTableEventArgs(Document));
 		return true;
 	}
@@ -37,6 +41,7 @@ public sealed class RenderMaterialTable : IEnumerable<RenderMaterial>
 		RenderContent.RaiseDeleting(material, Document);
 		_materials.Remove(material);
 		material.Attach(null);
+		Document.RecordUndo(() => Add(material));
 		RenderContent.RaiseDeleted(material, Document);
 		Document.OnRenderMaterialsTableEvent(new RhinoDoc.RenderContentTableEventArgs(Document));
 		return true;

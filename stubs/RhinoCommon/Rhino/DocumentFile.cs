@@ -8,8 +8,8 @@
 //   groundplane altitude=-0.5 auto=false
 //   sun enabled=true manual=false azimuth=120 altitude=40 north=90 latitude=47.37 longitude=8.54 timezone=1 time=2024-06-21T14:00:00
 //   bitmap "tex/oak.png"                                     path relative to the document's folder
-//   rendermaterial "Oak" id=oak type=pbr                     type: pbr, double-sided, bitmap, mask, multiply, a type id
-//     field pbr-base-color color=200,150,100                   or a RenderContent class name; fields: int= double= float=
+//   rendermaterial "Oak" id=oak type=pbr                     type: pbr, double-sided, bitmap, mask, multiply, the type id
+//     field pbr-base-color color=200,150,100                   or class name of a registered content; fields: int= double= float=
 //     child pbr-base-color type=bitmap on=true amount=100      bool= string= color=r,g,b[,a] vector2=x,y; an empty slot:
 //                                                              slot <name> on= amount=
 //       field filename string="tex/oak.png"
@@ -263,7 +263,9 @@ internal sealed class DocumentFile
 		}
 		foreach (var record in _records.Where(r => r.Keyword == "plugin"))
 		{
-			var data = Convert.FromBase64String(string.Concat(record.Children.Where(c => c.Keyword == "data").SelectMany(c => c.Args)));
+			// A line ending in base64 padding ("==") reads as a key=value token: it is put back together.
+			var data = Convert.FromBase64String(string.Concat(record.Children.Where(c => c.Keyword == "data")
+				.SelectMany(c => c.Args.Concat(c.Values.Select(v => v.Key + "=" + v.Value)))));
 			var plugIn = PlugIn.Loaded.FirstOrDefault(p => p.Key == record.Name);
 			if (plugIn != null)
 				plugIn.ReadDocumentData(doc, data, options);
@@ -502,25 +504,10 @@ internal sealed class DocumentFile
 	{
 		var alias = ContentAliases.FirstOrDefault(a => a.Alias == type);
 		var id = alias.Alias != null ? alias.Id : Guid.TryParse(type, out var parsed) ? parsed : Guid.Empty;
-		if (id != Guid.Empty && RenderContentType.NewContentFromTypeId(id) is { } builtIn)
-			return builtIn;
-		var custom = AppDomain.CurrentDomain.GetAssemblies()
-			.SelectMany(a => { try { return a.GetTypes(); } catch (System.Reflection.ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } })
-			.FirstOrDefault(t => (id != Guid.Empty ? t.GUID == id : t.Name == type || t.FullName == type) && IsContentClass(t));
-		return custom == null ? null : (RenderContent)Activator.CreateInstance(custom);
-	}
-
-	/// <summary>A concrete RenderContent class with a public parameterless constructor (a type that cannot be loaded is none).</summary>
-	private static bool IsContentClass(Type type)
-	{
-		try
-		{
-			return typeof(RenderContent).IsAssignableFrom(type) && !type.IsAbstract && type.GetConstructor(Type.EmptyTypes) != null;
-		}
-		catch (TypeLoadException)
-		{
-			return false;
-		}
+		if (id != Guid.Empty)
+			return RenderContentType.NewContentFromTypeId(id);
+		var registered = RenderContent.RegisteredTypes.FirstOrDefault(t => t.Name == type || t.FullName == type);
+		return registered == null ? null : RenderContentType.NewContentFromTypeId(registered.GUID);
 	}
 
 	private static void SetField(RenderContent content, Record record)
@@ -533,6 +520,8 @@ internal sealed class DocumentFile
 		{
 			case "int": fields.Set(record.Name, int.Parse(text, Inv)); break;
 			case "double": fields.Set(record.Name, double.Parse(text, Inv)); break;
+			// A float field that the content already has keeps its identity (a content may hold on to it).
+			case "float" when fields.GetField(record.Name) is Rhino.Render.Fields.FloatField floatField: floatField.Value = float.Parse(text, Inv); break;
 			case "float": fields.Add(record.Name, float.Parse(text, Inv)); break;
 			case "bool": fields.Set(record.Name, ParseBool(record, text)); break;
 			case "string": fields.Set(record.Name, text); break;

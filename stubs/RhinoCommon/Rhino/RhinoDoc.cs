@@ -21,12 +21,13 @@ public class RhinoDoc
 	/// <summary>While an undo or redo runs: the step that will undo what it does.</summary>
 	private UndoRecord _replayRecord;
 
-	/// <summary>An undo step: its custom undo events (the stand-in does not revert table edits).</summary>
+	/// <summary>An undo step: its custom undo events and the reverts of the object and block table edits made in it.</summary>
 	private sealed class UndoRecord
 	{
 		public uint SerialNumber;
 		public string Description;
 		public readonly List<EventHandler<Rhino.Commands.CustomUndoEventArgs>> Events = new();
+		public readonly List<Action> Reverts = new();
 	}
 
 	private RhinoDoc()
@@ -216,6 +217,7 @@ public class RhinoDoc
 		if (_openUndoRecords.Count > 0)
 		{
 			_openUndoRecords.Peek().Events.AddRange(record.Events);
+			_openUndoRecords.Peek().Reverts.AddRange(record.Reverts);
 		}
 		else
 		{
@@ -238,6 +240,9 @@ public class RhinoDoc
 		return true;
 	}
 
+	/// <summary>For the tables: an edit made while an undo record is open (or an undo or redo runs) is reverted by that step.</summary>
+	internal void RecordUndo(Action revert) => (_replayRecord ?? (_openUndoRecords.Count > 0 ? _openUndoRecords.Peek() : null))?.Reverts.Add(revert);
+
 	/// <summary>Host hook: undoes the last undo step (redo: redoes the last undone one); its description, null when there is none.</summary>
 	internal string Undo(bool redo)
 	{
@@ -248,6 +253,8 @@ public class RhinoDoc
 		_replayRecord = new UndoRecord { SerialNumber = ++_lastUndoSerialNumber, Description = step.Description };
 		try
 		{
+			foreach (var revert in Enumerable.Reverse(step.Reverts))
+				revert();
 			foreach (var handler in Enumerable.Reverse(step.Events))
 				handler(this, new Rhino.Commands.CustomUndoEventArgs(this));
 		}
@@ -271,6 +278,13 @@ public class RhinoDoc
 		DeleteRhinoObject?.Invoke(this, new RhinoObjectEventArgs(obj));
 		if (obj is LightObject light)
 			LightTableEvent?.Invoke(this, new LightTableEventArgs(this, LightTableEventType.Deleted, Lights.IndexOf(light), light.LightGeometry, null));
+	}
+
+	internal void OnObjectUndeleted(RhinoObject obj)
+	{
+		UndeleteRhinoObject?.Invoke(this, new RhinoObjectEventArgs(obj));
+		if (obj is LightObject light)
+			LightTableEvent?.Invoke(this, new LightTableEventArgs(this, LightTableEventType.Undeleted, Lights.IndexOf(light), null, light.LightGeometry));
 	}
 
 	internal void OnObjectAttributesModified(RhinoObject obj, ObjectAttributes oldAttributes, ObjectAttributes newAttributes)

@@ -11,12 +11,6 @@ public enum MaterialType
     Carpet,
     Glass,
     SelfIlluminated,
-    Phong,
-    PhysicallyBased,
-    Glazing,
-    Label,
-    Video,
-    Terrain,
 }
 
 public enum SlotSource

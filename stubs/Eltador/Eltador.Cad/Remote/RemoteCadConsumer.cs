@@ -1,11 +1,14 @@
 // Stand-in for the renderer (Eltador.Cad.Remote.RemoteCadConsumer, the default ICadConsumer): it writes a "renderer:" line
 // for each request and event it receives from the CAD host, and on a start request exports the active document into its
-// own live viewport (RendererLiveViewport), which writes what it is given.
+// own live viewport (RendererLiveViewport), which writes what it is given. As the renderer keeps its data in documents, it
+// lists the data, the site and the materials of each opened document, and stores its default visual settings preset when live sync starts.
 using Eltador.Cad.Documents;
 using Eltador.Cad.EmbeddedData;
 using Eltador.Cad.Materials;
 using Eltador.Cad.RenderingSync;
 using Eltador.Cad.Views;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace Eltador.Cad.Remote;
 
@@ -15,6 +18,8 @@ public class RemoteCadConsumer : ICadConsumer
     private readonly RendererLiveViewport _viewport = new();
     private ICad? _cad;
     private ICadRenderingSession? _session;
+    private readonly List<(string Name, ICadEmbeddedDataObjects Store)> _dataStores = new();
+    private static readonly DataObjectIdentifier DefaultPresetId = new(new Guid("c0ffee00-5e77-4a1e-9c2d-000000000001"), "");
 
     /// <summary>
     /// Only subscribes; the plug-in waits on this task on the UI thread, so nothing here waits for the host.
@@ -46,7 +51,13 @@ public class RemoteCadConsumer : ICadConsumer
         cad.FeedbackDialog.OpenFeedbackDialogRequested += (_, _) => RendererOutput.Write("OpenFeedbackDialogRequested");
         cad.AboutDialog.OpenAboutDialogRequested += (_, _) => RendererOutput.Write("OpenAboutDialogRequested");
         cad.UploadManagement.OpenUploadManagementDialogRequested += (_, _) => RendererOutput.Write("OpenUploadManagementDialogRequested");
-        cad.Assets.OpenAssetLibraryRequested += (_, _) => RendererOutput.Write("OpenAssetLibraryRequested");
+        cad.Assets.OpenAssetLibraryRequested += (_, e) =>
+        {
+            RendererOutput.Write("OpenAssetLibraryRequested");
+            e.Defer(RendererAssetLibrary.OpenAsync(cad.Assets, _session, _viewport.World));
+        };
+        foreach (var strategy in cad.Assets.PlacementStrategies)
+            strategy.AssetPlaced += (_, e) => RendererOutput.Write($"AssetPlaced {e.AssetId} ({e.AssetSource}) by {e.Strategy.PlacementMode}");
         cad.Sound.SoundSourcePlacementRequested += (_, _) => RendererOutput.Write("SoundSourcePlacementRequested");
         cad.StoredRenderings.TakeScreenshotRequested += (_, _) => RendererOutput.Write("TakeScreenshotRequested");
         cad.CustomObjects.OpenCustomObjectsDialogRequested += (_, _) => RendererOutput.Write("OpenCustomObjectsDialogRequested");
@@ -63,6 +74,7 @@ public class RemoteCadConsumer : ICadConsumer
         cad.Documents.DocumentClosed += (_, e) => RendererOutput.Write($"DocumentClosed {Describe(e.Document)}");
         cad.Documents.DocumentRenamed += (_, e) => RendererOutput.Write($"DocumentRenamed {Describe(e.Document)}");
         cad.Documents.DocumentAccessChanged += (_, e) => RendererOutput.Write($"DocumentAccessChanged {Describe(e.Document)}");
+        cad.Documents.DocumentOpened += (_, e) => _ = LoadDocumentAsync(e.Document);
 
         cad.Views.ViewAdded += (_, e) => RendererOutput.Write($"ViewAdded '{e.View?.Name}'");
         cad.Views.ViewRemoved += (_, e) => RendererOutput.Write($"ViewRemoved '{e.View?.Name}'");
@@ -84,8 +96,9 @@ public class RemoteCadConsumer : ICadConsumer
         SubscribeEmbeddedData(nameof(embeddedData.LightPresets), embeddedData.LightPresets);
     }
 
-    private static void SubscribeEmbeddedData(string name, ICadEmbeddedDataObjects store)
+    private void SubscribeEmbeddedData(string name, ICadEmbeddedDataObjects store)
     {
+        _dataStores.Add((name, store));
         store.DataObjectsModified += (_, e) => RendererOutput.Write(
             $"DataObjectsModified {name} in {Describe(e.Document)}: " +
             $"added [{string.Join(", ", e.Added.Select(x => Describe(x.Identifier)))}], " +
@@ -117,6 +130,9 @@ public class RemoteCadConsumer : ICadConsumer
 
             _session = await _cad!.RenderingSync.ExportAndStartLiveSyncAsync(_viewport, target, CancellationToken.None).ConfigureAwait(false);
             RendererOutput.Write($"live sync started ({target})");
+            if (_cad.Documents.ActiveDocument is { } document)
+                await _cad.EmbeddedData.VisualSettingPresets.ExecuteOperationsAsync(document,
+                    [new SetEmbeddedDataOperation(new DataObject(DefaultPresetId, "preset 'Default': exposure auto, sky physical"))]).ConfigureAwait(false);
         }
         catch (Exception e)
         {
@@ -126,6 +142,35 @@ public class RemoteCadConsumer : ICadConsumer
         {
             _startLock.Release();
         }
+    }
+
+    /// <summary>Lists the data stored in the document (length and SHA-1 prefix of each value), then asks for its site and reads its materials.</summary>
+    private async Task LoadDocumentAsync(ICadDocument document)
+    {
+        try
+        {
+            var stored = _dataStores.SelectMany(kind => kind.Store.GetAllStoredData(document).Select(o =>
+                $"  {kind.Name} {Describe(o.Identifier)}: {o.Data.Length} characters, sha1 {Checksum(o.Data)}")).ToList();
+            RendererOutput.Write(stored.Prepend($"stored data in {Describe(document)}: {(stored.Count == 0 ? "none" : $"{stored.Count} object(s)")}"));
+            var site = await _cad!.SiteLocations.GetSiteLocationAsync(document).ConfigureAwait(false);
+            RendererOutput.Write($"site of {Describe(document)}: " + (site.GeoLocation is { } geo
+                ? $"latitude {Degrees(geo.Latitude)}°, longitude {Degrees(geo.Longitude)}°, north {Degrees(geo.NorthAngle)}°"
+                : "no geographic location") + $", elevation {RendererOutput.Format(site.Elevation)} m");
+            foreach (var material in await _cad.Materials.GetAllMaterialsAsync(document).ConfigureAwait(false))
+                RendererOutput.Write($"material of {Describe(document)}: {Describe(material)}, reads as {RendererLiveViewport.DescribeMaterial(await material.ReadAsync().ConfigureAwait(false))}");
+        }
+        catch (Exception e)
+        {
+            RendererOutput.Write($"loading {Describe(document)} failed: {e.GetBaseException().Message}");
+        }
+    }
+
+    private static string Degrees(double radians) => RendererOutput.Format(radians * 180 / Math.PI);
+
+    private static string Checksum(string text)
+    {
+        using var sha1 = SHA1.Create();
+        return string.Concat(sha1.ComputeHash(Encoding.UTF8.GetBytes(text)).Take(4).Select(b => b.ToString("x2")));
     }
 
     private static string Describe(ICadDocument? document) =>

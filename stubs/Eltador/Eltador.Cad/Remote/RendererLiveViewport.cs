@@ -1,5 +1,5 @@
 // Stand-in for the renderer's live viewport (an ILiveViewport of the renderer): writes a "renderer:" line for everything the
-// CAD host gives it (export progress, world, camera, sun, section planes, sync states).
+// CAD host gives it (export progress, world, camera, sun, section planes, sync states), and keeps the last world.
 using System.Globalization;
 using Eltador.Cad.ExportedWorld;
 using Eltador.Cad.FlatWorld;
@@ -27,14 +27,17 @@ internal sealed class RendererLiveViewport : ILiveViewport
             (viewportContext.View is null ? "" : $", view '{viewportContext.View.Name}'") +
             (isNewWorld ? ", new world" : "")
         };
-        lines.AddRange(DescribeWorld(viewContent.World));
+        lines.AddRange(DescribeWorld(World = viewContent.World));
         lines.Add(DescribeCamera(viewContent.Camera));
         lines.Add(DescribeSun(viewContent.SunPosition));
         lines.AddRange(DescribeSectionPlanes(viewContent.GlobalSectionPlanes));
         RendererOutput.Write(lines);
     }
 
-    public void SetWorld(IFlatWorldHandle world) => RendererOutput.Write(DescribeWorld(world));
+    /// <summary>The world last given, whose contents the renderer's asset library edits.</summary>
+    public IFlatWorldHandle? World { get; private set; }
+
+    public void SetWorld(IFlatWorldHandle world) => RendererOutput.Write(DescribeWorld(World = world));
 
     public void SetCamera(Camera camera) => RendererOutput.Write(DescribeCamera(camera));
 
@@ -110,7 +113,7 @@ internal sealed class RendererLiveViewport : ILiveViewport
         _ => TypeName(content, "Exported")
     };
 
-    private static string DescribeMaterial(Material material)
+    internal static string DescribeMaterial(Material material)
     {
         var colour = material switch
         {
@@ -132,11 +135,14 @@ internal sealed class RendererLiveViewport : ILiveViewport
 
     private static string DescribeAlbedo(AlbedoSettings? albedo) => albedo switch
     {
-        ColoredTextureAlbedoSettings coloredTexture => $"colour {Format(coloredTexture.Color)} with texture",
-        TextureAlbedoSettings texture => $"texture tinted {Format(texture.TintColor)}",
+        ColoredTextureAlbedoSettings coloredTexture => $"colour {Format(coloredTexture.Color)} with texture {TextureFile(coloredTexture.Texture)}",
+        TextureAlbedoSettings texture => $"texture {TextureFile(texture.Texture)} tinted {Format(texture.TintColor)}",
         ColorAlbedoSettings color => $"colour {Format(color.Color)}",
         _ => "no albedo"
     };
+
+    private static string TextureFile(Texture texture) =>
+        texture is ImageTexture { ImageSource: FilepathTextureSource file } ? $"'{Path.GetFileName(file.Filepath)}'" : texture is null ? "(none)" : TypeName(texture, suffix: "Texture");
 
     private static string DescribeCamera(Camera? camera) => camera switch
     {

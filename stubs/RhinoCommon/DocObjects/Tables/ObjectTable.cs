@@ -1,4 +1,4 @@
-// Stand-in for RhinoCommon's object table (Rhino.DocObjects.Tables.ObjectTable): the document's objects by id, with add, delete, transform and attribute edits that raise the document events.
+// Stand-in for RhinoCommon's object table (Rhino.DocObjects.Tables.ObjectTable): the document's objects by id, with add, delete, transform and attribute edits that raise the document events and that undo reverts.
 using Rhino.Geometry;
 
 namespace Rhino.DocObjects.Tables;
@@ -65,6 +65,7 @@ public class ObjectTable : IEnumerable<RhinoObject>
 		obj.Document = _doc;
 		_objects.Add(obj);
 		_doc.Modified = true;
+		_doc.RecordUndo(() => Delete(obj));
 		_doc.OnObjectAdded(obj);
 		return obj.Id;
 	}
@@ -75,8 +76,18 @@ public class ObjectTable : IEnumerable<RhinoObject>
 			return false;
 		obj.IsDeleted = true;
 		_doc.Modified = true;
+		_doc.RecordUndo(() => Undelete(obj));
 		_doc.OnObjectDeleted(obj);
 		return true;
+	}
+
+	/// <summary>For undo: brings a deleted object back (UndeleteRhinoObject).</summary>
+	internal void Undelete(RhinoObject obj)
+	{
+		obj.IsDeleted = false;
+		_doc.Modified = true;
+		_doc.RecordUndo(() => Delete(obj));
+		_doc.OnObjectUndeleted(obj);
 	}
 
 	/// <summary>
@@ -98,9 +109,11 @@ public class ObjectTable : IEnumerable<RhinoObject>
 		return Add(copy);
 	}
 
-	/// <summary>Gives the object a copy of the attributes (its id stays).</summary>
+	/// <summary>Gives the object a copy of the attributes (its id stays); as in Rhino the object is found by its id, so a
+	/// reference to an object since replaced under that id (Transform with deleteOriginal) reaches the replacement.</summary>
 	public bool ModifyAttributes(RhinoObject obj, ObjectAttributes newAttributes, bool quiet)
 	{
+		obj = obj == null ? null : FindId(obj.Id);
 		if (obj == null || obj.IsDeleted || newAttributes == null)
 			return false;
 		var old = obj.Attributes;
@@ -109,6 +122,7 @@ public class ObjectTable : IEnumerable<RhinoObject>
 		attributes.IsInstanceDefinitionObject = old.IsInstanceDefinitionObject;
 		obj.Attributes = attributes;
 		_doc.Modified = true;
+		_doc.RecordUndo(() => ModifyAttributes(obj, old, quiet));
 		_doc.OnObjectAttributesModified(obj, old, attributes);
 		return true;
 	}

@@ -47,6 +47,7 @@ namespace Rhino.DocObjects.Tables
 			var definition = new InstanceDefinition(_definitions.Count, name, description, objects);
 			_definitions.Add(definition);
 			_doc.Modified = true;
+			_doc.RecordUndo(() => Delete(definition));
 			_doc.OnInstanceDefinitionEvent(InstanceDefinitionTableEventType.Added, definition);
 			return definition.Index;
 		}
@@ -60,8 +61,18 @@ namespace Rhino.DocObjects.Tables
 				_doc.Objects.Delete(instance);
 			definition.IsDeleted = true;
 			_doc.Modified = true;
+			_doc.RecordUndo(() => Undelete(definition));
 			_doc.OnInstanceDefinitionEvent(InstanceDefinitionTableEventType.Deleted, definition);
 			return true;
+		}
+
+		/// <summary>For undo: brings a deleted block back (its instances come back through their own undo).</summary>
+		private void Undelete(InstanceDefinition definition)
+		{
+			definition.IsDeleted = false;
+			_doc.Modified = true;
+			_doc.RecordUndo(() => Delete(definition));
+			_doc.OnInstanceDefinitionEvent(InstanceDefinitionTableEventType.Undeleted, definition);
 		}
 
 		internal IEnumerable<RhinoObject> AllObjects() => _definitions.Where(d => !d.IsDeleted).SelectMany(d => d.Objects);

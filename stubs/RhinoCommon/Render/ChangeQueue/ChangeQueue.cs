@@ -1,6 +1,7 @@
 // Stand-in for RhinoCommon's render change queue (Rhino.Render.ChangeQueue.ChangeQueue): CreateWorld walks the document
 // and hands the view, meshes, mesh instances, sun, lights and clipping planes to the derived class's Apply* overrides;
-// later document edits are queued and Flush delivers them through the same overrides.
+// later document edits are queued, NotifyEndUpdates tells the derived class at the next Idle that some are waiting, and
+// Flush delivers them through the same overrides.
 using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.DocObjects.Tables;
@@ -64,6 +65,7 @@ public abstract class ChangeQueue : IDisposable
 		RenderContent.ContentChanged += OnContentEvent;
 		Sun.Changed += OnSunChanged;
 		RhinoViewport.ProjectionChanged += OnProjectionChanged;
+		RhinoApp.Idle += OnIdle;
 	}
 
 	/// <summary>Delivers the whole document: view, meshes (before their instances), mesh instances, sun, lights, clipping planes.</summary>
@@ -123,6 +125,8 @@ public abstract class ChangeQueue : IDisposable
 		return _doc.RenderMaterials.SelectMany(m => m.SelfAndDescendants()).OfType<RenderMaterial>().FirstOrDefault(m => m.RenderHash == crc);
 	}
 
+	/// <summary>Called at Idle while queued changes wait for a Flush.</summary>
+	protected virtual void NotifyEndUpdates() { }
 	protected virtual void ApplyViewChange(ViewInfo viewInfo) { }
 	protected virtual void ApplyMeshChanges(Guid[] deleted, List<Mesh> added) { }
 	protected virtual void ApplyMeshInstanceChanges(List<uint> deleted, List<MeshInstance> addedOrChanged) { }
@@ -162,6 +166,7 @@ public abstract class ChangeQueue : IDisposable
 		RenderContent.ContentChanged -= OnContentEvent;
 		Sun.Changed -= OnSunChanged;
 		RhinoViewport.ProjectionChanged -= OnProjectionChanged;
+		RhinoApp.Idle -= OnIdle;
 	}
 
 	private sealed class ObjectChanges
@@ -360,6 +365,12 @@ public abstract class ChangeQueue : IDisposable
 			LightStyle = LightStyle.WorldDirectional,
 			Direction = -toSun,
 		};
+	}
+
+	private void OnIdle(object sender, EventArgs e)
+	{
+		if (_dirtyObjects.Count > 0 || _materialsDirty || _sunDirty || _viewDirty)
+			NotifyEndUpdates();
 	}
 
 	private void OnObjectEvent(object sender, RhinoObjectEventArgs e) => MarkDirty(e.TheObject);
