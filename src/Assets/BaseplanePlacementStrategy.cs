@@ -34,9 +34,9 @@ namespace Eltador.Rhino.Plugin.Assets
 
         public event EventHandler<AssetPlacedEventArgs> AssetPlaced;
 
-        public string DisplayName => RhinoStrings.Assets_Placement_Baseplane;
+        public virtual string DisplayName => RhinoStrings.Assets_Placement_Baseplane;
 
-        public string PlacementMode => BaseplanePlacementType;
+        public virtual string PlacementMode => BaseplanePlacementType;
 
         public async Task<AssetPlacementResult> PlaceAssetAsync(PlaceableAsset asset, string parametricOptionsData)
         {
@@ -68,7 +68,7 @@ namespace Eltador.Rhino.Plugin.Assets
             }, DispatchSource.PreviewWindow);
         }
 
-        private AssetPlacementResult PlaceAssetInActiveDocument(PlaceableAsset asset, string parametricOptionsData, Point3d point)
+        protected virtual AssetPlacementResult PlaceAssetInActiveDocument(PlaceableAsset asset, string parametricOptionsData, Point3d point)
         {
             var result = _assetPlacement.PlaceAssetInActiveDocument(asset, parametricOptionsData, point);
 

@@ -1,70 +1,34 @@
 /*
- * Lets the user pick a point on the command line and places the asset on the surface found there,
- * seen from above: the highest face of a visible mesh object under the picked point. Each successful
- * placement is announced through AssetPlaced. As with the baseplane strategy, the prompt, the pick,
- * the placement and the event all run inside one callback on the CAD dispatcher.
+ * The baseplane strategy's pick, placed on the surface found there instead, seen from above: the
+ * highest face of a visible mesh object under the picked point. Each successful placement is
+ * announced through AssetPlaced.
  */
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
-using System.Threading.Tasks;
 using Eltador.Cad.Assets;
 using Eltador.Threading;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using Rhino.Input;
-using Rhino.Input.Custom;
 using RhinoStrings = Eltador.Localization.Rhino;
 
 namespace Eltador.Rhino.Plugin.Assets
 {
-    public class SurfacePlacementStrategy : IAssetPlacementStrategy
+    public class SurfacePlacementStrategy : BaseplanePlacementStrategy
     {
         private const string SurfacePlacementType = "Surface";
 
-        private readonly AssetPlacement _assetPlacement;
-        private readonly ICadDispatcher _dispatcher;
-
         public SurfacePlacementStrategy(AssetPlacement assetPlacement, ICadDispatcher dispatcher)
+            : base(assetPlacement, dispatcher)
         {
-            _assetPlacement = assetPlacement;
-            _dispatcher = dispatcher;
         }
 
-        public event EventHandler<AssetPlacedEventArgs> AssetPlaced;
+        public override string DisplayName => RhinoStrings.Assets_Placement_Surface;
 
-        public string DisplayName => RhinoStrings.Assets_Placement_Surface;
+        public override string PlacementMode => SurfacePlacementType;
 
-        public string PlacementMode => SurfacePlacementType;
-
-        public async Task<AssetPlacementResult> PlaceAssetAsync(PlaceableAsset asset, string parametricOptionsData)
-        {
-            if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
-            {
-                MacOsApplication.Activate();
-            }
-
-            return await _dispatcher.InvokeAsync(() =>
-            {
-                RhinoApp.SetCommandPrompt(RhinoStrings.AssetPlacement_TargetPoint_HelpText);
-
-                var point = new GetPoint();
-                var result = point.Get(true);
-                switch (result)
-                {
-                    case GetResult.Cancel:
-                        return AssetPlacementResult.CreateCanceled(isHandled: true);
-                    case GetResult.Point:
-                        return PlaceAssetOnSurface(asset, parametricOptionsData, point.Point());
-                    default:
-                        return AssetPlacementResult.CreateFailed(isHandled: true, reason: $"{nameof(GetPoint)}.{nameof(point.Get)} returned {result}");
-                }
-            }, DispatchSource.PreviewWindow);
-        }
-
-        private AssetPlacementResult PlaceAssetOnSurface(PlaceableAsset asset, string parametricOptionsData, Point3d picked)
+        protected override AssetPlacementResult PlaceAssetInActiveDocument(PlaceableAsset asset, string parametricOptionsData, Point3d picked)
         {
             var heights = RhinoDoc.ActiveDoc.Objects
                 .OfType<MeshObject>()
@@ -76,19 +40,7 @@ namespace Eltador.Rhino.Plugin.Assets
                 return AssetPlacementResult.CreateFailed(isHandled: true, reason: "No surface under the picked point");
             }
 
-            var point = new Point3d(picked.X, picked.Y, heights.Max());
-            var result = _assetPlacement.PlaceAssetInActiveDocument(asset, parametricOptionsData, point);
-            if (result.HasFailed == false)
-            {
-                AssetPlaced?.Invoke(this, new AssetPlacedEventArgs
-                {
-                    AssetId = asset.Id,
-                    AssetSource = asset.AssetSource,
-                    Strategy = this
-                });
-            }
-
-            return result;
+            return base.PlaceAssetInActiveDocument(asset, parametricOptionsData, new Point3d(picked.X, picked.Y, heights.Max()));
         }
 
         /// <summary>
