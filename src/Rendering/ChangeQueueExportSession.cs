@@ -8,6 +8,7 @@ using Eltador.Core;
 using Eltador.ExtensionMethods;
 using Eltador.Rhino.Plugin.Assets;
 using Eltador.Rhino.Plugin.Documents;
+using Eltador.Rhino.Plugin.Extensions;
 using Eltador.Rhino.Plugin.Materials;
 using Eltador.Rhino.Plugin.Views;
 using Eltador.WorldExport;

@@ -7,6 +7,7 @@ using Eltador.Cad.RenderingSync;
 using Eltador.Cad.Views;
 using Eltador.Rhino.Plugin.DependencyInjection;
 using Eltador.Rhino.Plugin.Documents;
+using Eltador.Rhino.Plugin.Logging;
 using Eltador.Rhino.Plugin.Views;
 using Rhino;
 using Rhino.Display;
