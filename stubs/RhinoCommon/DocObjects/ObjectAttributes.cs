@@ -40,9 +40,7 @@ public class ObjectAttributes
 
 public enum ActiveSpace
 {
-	None = 0,
 	ModelSpace = 1,
-	PageSpace = 2,
 }
 
 public class Layer

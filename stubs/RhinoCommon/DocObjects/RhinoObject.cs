@@ -105,7 +105,6 @@ namespace Rhino.DocObjects
 	[Flags]
 	public enum ObjectType : uint
 	{
-		None = 0,
 		Mesh = 0x20,
 		Light = 0x100,
 		InstanceReference = 0x1000,

@@ -1,11 +1,9 @@
-// Stand-in for RhinoCommon's geometry base (Rhino.Geometry.GeometryBase): user strings, validity, copies and bounding boxes.
+// Stand-in for RhinoCommon's geometry base (Rhino.Geometry.GeometryBase): user strings, copies and bounding boxes.
 namespace Rhino.Geometry;
 
 public abstract class GeometryBase
 {
 	internal Dictionary<string, string> UserStrings { get; private set; } = new();
-
-	public virtual bool IsValid => true;
 
 	public string GetUserString(string key) => UserStrings.TryGetValue(key, out var value) ? value : null;
 

@@ -25,7 +25,7 @@ public class Light : GeometryBase
 	public bool IsLinearLight => LightStyle == LightStyle.WorldLinear;
 	public bool IsRectangularLight => LightStyle == LightStyle.WorldRectangular;
 
-	public override bool IsValid =>
+	public bool IsValid =>
 		LightStyle != LightStyle.None
 		&& (!IsSpotLight || SpotAngleRadians > 0 && SpotAngleRadians < Math.PI / 2)
 		&& (!IsLinearLight && !IsRectangularLight || Length.Length > 0)
@@ -51,13 +51,11 @@ public class Light : GeometryBase
 public enum LightStyle
 {
 	None = 0,
-	CameraDirectional = 4,
 	CameraPoint = 5,
 	CameraSpot = 6,
 	WorldDirectional = 7,
 	WorldPoint = 8,
 	WorldSpot = 9,
-	Ambient = 10,
 	WorldLinear = 11,
 	WorldRectangular = 12,
 }

@@ -139,7 +139,6 @@ namespace Rhino.PlugIns
 	public enum LoadReturnCode
 	{
 		Success = 1,
-		ErrorShowDialog = 0,
 	}
 }
 

@@ -24,7 +24,6 @@ public abstract class RenderContent
 	{
 		None,
 		Some,
-		All,
 	}
 
 	private sealed class ChildSlot

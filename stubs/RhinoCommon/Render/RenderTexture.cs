@@ -9,8 +9,6 @@ public abstract class RenderTexture : RenderContent
 {
 	public enum TextureGeneration
 	{
-		Allow,
-		Disallow,
 		Skip,
 	}
 

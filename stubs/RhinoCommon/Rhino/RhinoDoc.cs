@@ -338,20 +338,11 @@ public class RhinoDoc
 
 	public enum TextureMappingEventType
 	{
-		Added,
-		Deleted,
 		Modified,
 	}
 
 	public class TextureMappingEventArgs : EventArgs
 	{
-		internal TextureMappingEventArgs(RhinoDoc document, TextureMappingEventType eventType, Rhino.Render.TextureMapping newMapping)
-		{
-			Document = document;
-			EventType = eventType;
-			NewMapping = newMapping;
-		}
-
 		public RhinoDoc Document { get; }
 		public TextureMappingEventType EventType { get; }
 		public Rhino.Render.TextureMapping NewMapping { get; }

@@ -22,13 +22,8 @@ namespace Rhino.UI
 	}
 }
 
-// The plug-in's old rendering files import these namespaces without using a type from them.
+// The plug-in's Rendering/RhinoLightParser.cs imports this namespace without using a type from it.
 namespace Rhino.UI.Controls
-{
-	internal static class NamespaceMarker { }
-}
-
-namespace Rhino.UI.QuickAccess
 {
 	internal static class NamespaceMarker { }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the renderer (Eltador.Cad.Remote.RemoteCadConsumer, the default ICadConsumer): it writes a "renderer:" line
 // for each request and event it receives from the CAD host, and on a start request exports the active document into its
 // own live viewport (RendererLiveViewport), which writes what it is given. As the renderer keeps its data in documents, it
-// lists the data, the site and the materials of each opened document, and stores its default visual settings preset when live sync starts.
+// lists the data, the site, the materials and the named views of each opened document, and stores its default visual settings preset when live sync starts.
 using Eltador.Cad.Documents;
 using Eltador.Cad.EmbeddedData;
 using Eltador.Cad.Materials;
@@ -158,6 +158,8 @@ public class RemoteCadConsumer : ICadConsumer
                 : "no geographic location") + $", elevation {RendererOutput.Format(site.Elevation)} m");
             foreach (var material in await _cad.Materials.GetAllMaterialsAsync(document).ConfigureAwait(false))
                 RendererOutput.Write($"material of {Describe(document)}: {Describe(material)}, reads as {RendererLiveViewport.DescribeMaterial(await material.ReadAsync().ConfigureAwait(false))}");
+            foreach (var view in await _cad.Views.GetAllViewsAsync(document).ConfigureAwait(false))
+                RendererOutput.Write($"view of {Describe(document)}: '{view.Name}', {RendererLiveViewport.DescribeCamera(await view.GetCameraAsync().ConfigureAwait(false))}");
         }
         catch (Exception e)
         {

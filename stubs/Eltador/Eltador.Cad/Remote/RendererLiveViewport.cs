@@ -144,7 +144,7 @@ internal sealed class RendererLiveViewport : ILiveViewport
     private static string TextureFile(Texture texture) =>
         texture is ImageTexture { ImageSource: FilepathTextureSource file } ? $"'{Path.GetFileName(file.Filepath)}'" : texture is null ? "(none)" : TypeName(texture, suffix: "Texture");
 
-    private static string DescribeCamera(Camera? camera) => camera switch
+    internal static string DescribeCamera(Camera? camera) => camera switch
     {
         PerspectiveCamera perspective =>
             $"camera: perspective at {Format(perspective.Position)} orientation {Format(perspective.Orientation)}" +

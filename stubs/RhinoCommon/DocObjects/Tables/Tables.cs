@@ -192,10 +192,10 @@ namespace Rhino.DocObjects.Tables
 		}
 	}
 
-	public enum InstanceDefinitionTableEventType { Added, Deleted, Undeleted, Modified, Sorted }
-	public enum LayerTableEventType { Added, Deleted, Undeleted, Modified, Sorted, Current }
-	public enum MaterialTableEventType { Added, Deleted, Undeleted, Modified, Sorted, Current }
-	public enum LightTableEventType { Added, Deleted, Undeleted, Modified, Sorted }
+	public enum InstanceDefinitionTableEventType { Added, Deleted, Undeleted }
+	public enum LayerTableEventType { Added }
+	public enum MaterialTableEventType { Added }
+	public enum LightTableEventType { Added, Deleted, Undeleted }
 
 	public class InstanceDefinitionTableEventArgs : EventArgs
 	{

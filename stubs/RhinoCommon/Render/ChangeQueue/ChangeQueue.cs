@@ -134,10 +134,6 @@ public abstract class ChangeQueue : IDisposable
 	protected virtual void ApplySunChanges(Rhino.Geometry.Light sun) { }
 	protected virtual void ApplyLightChanges(List<Light> lightChanges) { }
 	protected virtual void ApplyClippingPlaneChanges(Guid[] deleted, List<ClippingPlane> addedOrModified) { }
-	/// <summary>Called while objects are dragged; the stand-in never drags.</summary>
-	protected virtual void ApplyDynamicObjectTransforms(List<DynamicObjectTransform> dynamicObjectTransforms) { }
-	protected virtual void ApplyDynamicLightChanges(List<Rhino.Geometry.Light> dynamicLightChanges) { }
-	protected virtual void ApplyDynamicClippingPlaneChanges(List<ClippingPlane> changed) { }
 	/// <summary>True makes every Mesh carry a copy of its object.</summary>
 	protected virtual bool ProvideOriginalObject() => false;
 	protected virtual BakingFunctions BakeFor() => BakingFunctions.None;
