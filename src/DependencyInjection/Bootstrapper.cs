@@ -45,6 +45,9 @@ using System;
 
 namespace Eltador.Rhino.Plugin.DependencyInjection
 {
+    using Eltador.Rhino.Plugin.UserInterface;
+    using FileFinderSession = Eltador.Rhino.Plugin.FileSystem.FileFinderSession;
+
     /// <summary>
     /// Setup has two phases: RegisterTypes works on the collection, then Load works on the provider
     /// built from it. Until Load runs, RenderMaterialDependencies.Instance stays null.
@@ -63,14 +66,14 @@ namespace Eltador.Rhino.Plugin.DependencyInjection
             container.RegisterInterfaceAndTypeSingleton<IRhinoApp, RhinoAppWrapper>();
             container.RegisterInterfaceAndTypeSingleton<IFeatureFlagProvider, FeatureFlagProvider>();
             container.RegisterInterfaceAndTypeSingleton<ICadConfiguration, RhinoConfiguration>();
-            container.RegisterInterfaceAndTypeSingleton<ICadLicense, UserInterface.RhinoLicense>();
+            container.RegisterInterfaceAndTypeSingleton<ICadLicense, RhinoLicense>();
             container.RegisterInterfaceAndTypeSingleton<ICadEnvironment, RhinoEnvironment>();
             container.RegisterInterfaceAndTypeSingleton<Cad.Assets.ICadAssets, Eltador.Rhino.Plugin.Assets.RhinoAssets>();
             container.RegisterInterfaceAndTypeSingleton<ICadSound, RhinoSound>();
-            container.RegisterInterfaceAndTypeSingleton<ICadUploadManagement, UserInterface.RhinoUploadManagement>();
-            container.RegisterInterfaceAndTypeSingleton<ICadSettings, UserInterface.RhinoSettings>();
-            container.RegisterInterfaceAndTypeSingleton<ICadFeedbackDialog, UserInterface.RhinoFeedbackDialog>();
-            container.RegisterInterfaceAndTypeSingleton<ICadAboutDialog, UserInterface.RhinoAboutDialog>();
+            container.RegisterInterfaceAndTypeSingleton<ICadUploadManagement, RhinoUploadManagement>();
+            container.RegisterInterfaceAndTypeSingleton<ICadSettings, RhinoSettings>();
+            container.RegisterInterfaceAndTypeSingleton<ICadFeedbackDialog, RhinoFeedbackDialog>();
+            container.RegisterInterfaceAndTypeSingleton<ICadAboutDialog, RhinoAboutDialog>();
             container.RegisterInterfaceAndTypeSingleton<ICadRenderingSync, Eltador.Rhino.Plugin.RenderingSync.RhinoRenderingSync>();
             // Both ICadDocuments and IRhinoDocuments map to the same RhinoDocuments class, as the
             // two view interfaces below map to RhinoViews. One implementation type therefore
@@ -255,7 +258,7 @@ namespace Eltador.Rhino.Plugin.DependencyInjection
         /// </summary>
         public IFileFinderSession CreateSession(global::Rhino.RhinoDoc doc)
         {
-            return _container.Resolve<FileSystem.FileFinderSession>(
+            return _container.Resolve<FileFinderSession>(
                 DependencyOverride.Create(doc)
             );
         }

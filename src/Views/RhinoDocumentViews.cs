@@ -1,5 +1,5 @@
 /*
- * The view wrappers of one document's named views, as RhinoViews keeps them. ActiveView is the one
+ * The view wrappers of one document's named views, the list RhinoViews keeps. ActiveView is the one
  * named like the view shown in the document's active viewport, or null when that is no named view.
  */
 using System.Collections.Generic;
@@ -9,13 +9,15 @@ using Rhino.DocObjects;
 
 namespace Eltador.Rhino.Plugin.Views
 {
-	public class RhinoDocumentViews : List<RhinoView>
+	public class RhinoDocumentViews
 	{
 		private readonly RhinoDoc _document;
+		private readonly List<RhinoView> _views;
 
-		public RhinoDocumentViews(RhinoDoc document)
+		public RhinoDocumentViews(RhinoDoc document, List<RhinoView> views)
 		{
 			_document = document;
+			_views = views;
 		}
 
 		public RhinoView ActiveView
@@ -23,7 +25,7 @@ namespace Eltador.Rhino.Plugin.Views
 			get
 			{
 				var activeViewName = new ViewInfo(_document.Views.ActiveView.ActiveViewport).Name;
-				return this.SingleOrDefault(view => view.Name == activeViewName);
+				return _views.SingleOrDefault(view => view.Name == activeViewName);
 			}
 		}
 	}

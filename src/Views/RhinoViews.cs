@@ -27,8 +27,8 @@ namespace Eltador.Rhino.Plugin.Views
 		/// An entry exists only between a document's opening and closing. Lookups for any other
 		/// document throw KeyNotFoundException.
 		/// </summary>
-		private readonly Dictionary<ICadDocument, RhinoDocumentViews>
-			_viewsOfOpenDocuments = new Dictionary<ICadDocument, RhinoDocumentViews>();
+		private readonly Dictionary<ICadDocument, List<RhinoView>>
+			_viewsOfOpenDocuments = new Dictionary<ICadDocument, List<RhinoView>>();
 
 		private readonly ICadDispatcher _dispatcher;
 		private readonly IRhinoViewFactory _viewFactory;
@@ -128,13 +128,13 @@ namespace Eltador.Rhino.Plugin.Views
 		private void OnDocumentOpening(object sender, DocumentOpeningEventArgs e)
 		{
 			RhinoDocument rhinoDocument = (RhinoDocument)e.Document;
-			RhinoDocumentViews viewsOfDocument = new RhinoDocumentViews(rhinoDocument.Document);
+			List<RhinoView> viewsOfDocument = new List<RhinoView>();
 			foreach (var view in rhinoDocument.Document.NamedViews)
 				viewsOfDocument.Add(CreateView(rhinoDocument, view.Name));
 
 			// Add throws if the same document is opened twice without closing in between.
 			_viewsOfOpenDocuments.Add(rhinoDocument, viewsOfDocument);
-			rhinoDocument.Views = viewsOfDocument;
+			rhinoDocument.Views = new RhinoDocumentViews(rhinoDocument.Document, viewsOfDocument);
 		}
 
 		private void OnDocumentClosing(object sender, DocumentClosingEventArgs e)
