@@ -3,10 +3,8 @@ using Rhino.Geometry;
 
 namespace Rhino.DocObjects;
 
-public class ObjectAttributes
+public class ObjectAttributes : Runtime.CommonObject
 {
-	internal Dictionary<string, string> UserStrings { get; private set; } = new();
-
 	public Guid ObjectId { get; internal set; }
 	public string Name { get; set; } = "";
 	public int LayerIndex { get; set; }
@@ -16,26 +14,7 @@ public class ObjectAttributes
 	public ActiveSpace Space { get; set; } = ActiveSpace.ModelSpace;
 	public bool IsInstanceDefinitionObject { get; internal set; }
 
-	public ObjectAttributes Duplicate()
-	{
-		var copy = (ObjectAttributes)MemberwiseClone();
-		copy.UserStrings = new Dictionary<string, string>(UserStrings);
-		return copy;
-	}
-
-	public string GetUserString(string key) => UserStrings.TryGetValue(key, out var value) ? value : null;
-
-	/// <summary>A null value removes the key.</summary>
-	public bool SetUserString(string key, string value)
-	{
-		if (string.IsNullOrEmpty(key))
-			return false;
-		if (value == null)
-			UserStrings.Remove(key);
-		else
-			UserStrings[key] = value;
-		return true;
-	}
+	public ObjectAttributes Duplicate() => (ObjectAttributes)CopyWithUserStrings();
 }
 
 public enum ActiveSpace

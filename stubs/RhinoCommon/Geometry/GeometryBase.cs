@@ -1,28 +1,11 @@
-// Stand-in for RhinoCommon's geometry base (Rhino.Geometry.GeometryBase): user strings, copies and bounding boxes.
+// Stand-in for RhinoCommon's geometry base (Rhino.Geometry.GeometryBase): copies and bounding boxes; user strings come from CommonObject.
 namespace Rhino.Geometry;
 
-public abstract class GeometryBase
+public abstract class GeometryBase : Runtime.CommonObject
 {
-	internal Dictionary<string, string> UserStrings { get; private set; } = new();
-
-	public string GetUserString(string key) => UserStrings.TryGetValue(key, out var value) ? value : null;
-
-	/// <summary>A null value removes the key.</summary>
-	public bool SetUserString(string key, string value)
-	{
-		if (string.IsNullOrEmpty(key))
-			return false;
-		if (value == null)
-			UserStrings.Remove(key);
-		else
-			UserStrings[key] = value;
-		return true;
-	}
-
 	public GeometryBase Duplicate()
 	{
-		var copy = (GeometryBase)MemberwiseClone();
-		copy.UserStrings = new Dictionary<string, string>(UserStrings);
+		var copy = (GeometryBase)CopyWithUserStrings();
 		copy.CopyContentFrom(this);
 		return copy;
 	}
