@@ -209,6 +209,10 @@ public class EltadorRhinoPlugin : PlugIn
 
 	protected override void CreateCommands()
 	{
+		// Under another host version the constructor built no services, so the plug-in adds nothing.
+		if (_serviceProvider is null)
+			return;
+
 		RegisterCommand(_serviceProvider.Resolve<EltadorOpenGeneralSettingsCommand>());
 		RegisterCommand(_serviceProvider.Resolve<EltadorFeedbackCommand>());
 		RegisterCommand(_serviceProvider.Resolve<EltadorAboutCommand>());
@@ -234,7 +238,11 @@ public class EltadorRhinoPlugin : PlugIn
 	protected override LoadReturnCode OnLoad(ref string errorMessage)
 	{
 		// The plugin instance itself is supplied as an override when resolving the toolbar
-		// deployment; the load reports success unless Deploy throws.
+		// deployment; the load reports success unless Deploy throws. Under another host version the
+		// load fails without a dialog, so the host ignores the plug-in.
+		if (_serviceProvider is null)
+			return LoadReturnCode.ErrorNoDialog;
+
 		global::Rhino.Render.RenderContent.RegisterContent(this);
 		_serviceProvider.Resolve<UserInterface.ToolbarDeployment>(DependencyOverride.Create<PlugIn>(this)).Deploy();
 		return LoadReturnCode.Success;

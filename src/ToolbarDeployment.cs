@@ -25,9 +25,10 @@ namespace Eltador.Rhino.Plugin
         public void Deploy()
         {
             TouchLastUsedVersion(out var lastUsedVersion, out var runningVersion);
-            if (ShouldDeleteStagedToolbarFile(lastUsedVersion, runningVersion))
+            if (ShouldDeleteStagedToolbarFile(lastUsedVersion, runningVersion) && !DeleteStagedToolbarFile())
             {
-                DeleteStagedToolbarFile();
+                // the previous version is put back, so the next load tries again
+                _plugIn.Settings.SetString("PlugInVersion", lastUsedVersion);
             }
         }
 
@@ -53,7 +54,7 @@ namespace Eltador.Rhino.Plugin
             return true;
         }
 
-        private void DeleteStagedToolbarFile()
+        private bool DeleteStagedToolbarFile()
         {
             var pathToStagedToolbar = GetPathToStagedToolbar();
             if (File.Exists(pathToStagedToolbar))
@@ -66,8 +67,10 @@ namespace Eltador.Rhino.Plugin
                 {
                     // Rhino might have locked the staged toolbar
                     // we will try again on the next load then
+                    return false;
                 }
             }
+            return true;
         }
 
         private string GetPathToStagedToolbar()

@@ -131,8 +131,11 @@ namespace Eltador.Rhino.Plugin.Assets
                 }
 
                 // Only a translation is applied: the definition origin lands on the picked point
-                // with no rotation or scaling.
-                doc.Objects.AddInstanceObject(rhinoAssetDefinition.DefinitionTableIndex, dmat4.Translate(point.X, point.Y, point.Z).ToTransform(), objectAttributes); 
+                // with no rotation or scaling. An empty id means no instance was added.
+                if (doc.Objects.AddInstanceObject(rhinoAssetDefinition.DefinitionTableIndex, dmat4.Translate(point.X, point.Y, point.Z).ToTransform(), objectAttributes) == Guid.Empty)
+                {
+                    throw new InvalidOperationException("The asset instance could not be added.");
+                }
 
                 return AssetPlacementResult.CreateSucceeded(isHandled: true);
             }

@@ -1,6 +1,8 @@
+using System;
 using System.Threading.Tasks;
 using Rhino;
 using Rhino.Commands;
+using Rhino.UI;
 
 namespace Eltador.Rhino.Plugin.Commands
 {
@@ -10,7 +12,22 @@ namespace Eltador.Rhino.Plugin.Commands
 
 		protected sealed override Result RunCore(RhinoDoc doc, RunMode mode)
 		{
-			_ = Task.Run(async () => await RunCoreAsync(doc, mode));
+			_ = Task.Run(async () =>
+			{
+				try
+				{
+					await RunCoreAsync(doc, mode);
+				}
+				catch (Exception ex)
+				{
+					Logger.LogException(ex);
+					RhinoApp.InvokeOnUiThread(new Action(() => Dialogs.ShowMessage(
+						ex.Message,
+						Localization.Commands.Shared_GenericError_Title,
+						ShowMessageButton.OK,
+						ShowMessageIcon.Error)));
+				}
+			});
 			return Result.Success;
 		}
 	}

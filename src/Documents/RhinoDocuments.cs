@@ -1,11 +1,11 @@
 /*
  * Tracks Rhino documents by RuntimeSerialNumber and turns Rhino's static document events into the
  * add-in's own events. A document opened from file enters _loadingDocuments at BeginOpenDocument
- * and joins _documents at EndOpenDocument. It leaves the loading map only when it first becomes
- * active; DocumentOpening and DocumentOpened fire at that point, so handlers see a fully loaded
- * document. New documents enter both maps at once. Closing removes the document, clears
- * ActiveDocument if needed and raises the closing events, while ActivateDocument drives the same
- * activation path on macOS.
+ * and joins _documents at EndOpenDocument. It leaves the loading map when it first becomes
+ * active, or when it is closed before that; DocumentOpening and DocumentOpened fire on that
+ * activation, so handlers see a fully loaded document. New documents enter both maps at once.
+ * Closing removes the document, clears ActiveDocument if needed and raises the closing events,
+ * while ActivateDocument drives the same activation path on macOS.
  */
 using Eltador.Async;
 using Eltador.Cad.Documents;
@@ -204,17 +204,19 @@ namespace Eltador.Rhino.Plugin.Documents
                 return;
             }
             _documents.Remove(documentRuntimeNumber);
+            _loadingDocuments.Remove(documentRuntimeNumber);
 
             if(document == ActiveDocument)
             {
                 ActiveDocument = null;
             }
 
-            // Closing comes before the events, so handlers receive a document whose IsClosed is
-            // true and whose embedded data is already disposed.
+            // Closing handlers still receive an open document with its embedded data; it is
+            // closed before DocumentClosed is queued.
+            DocumentClosing?.InvokeAndCatch(this, new DocumentClosingEventArgs { Document = document }, _logger);
+
             document.Close();
 
-            DocumentClosing?.InvokeAndCatch(this, new DocumentClosingEventArgs { Document = document }, _logger);
             _eventQueue.Invoke(DocumentClosed, this, new DocumentClosedEventArgs
             {
                 Document = document

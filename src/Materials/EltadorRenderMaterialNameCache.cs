@@ -144,6 +144,12 @@ namespace Eltador.Rhino.Plugin.Materials
 			var name = toBeChanged.Name;
 			if (IsEltadorDefaultName(name))
 			{
+				// As in Add, a document that is not cached yet is loaded first.
+				if (!_cachedNames.ContainsKey(documentNumber))
+				{
+					Load(document);
+				}
+
 				// This will also handle the case, if the material is copyed and pasted
 				_cachedNames[documentNumber][toBeChanged.Id] = name;
 			}

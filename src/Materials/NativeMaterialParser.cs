@@ -687,13 +687,14 @@ namespace Eltador.Rhino.Plugin.Materials
 
         /// <summary>
         /// The texture is written first, and then opacity, refraction index and tint are copied
-        /// from the native material.
+        /// from the native material; the solid-glass flag of an earlier frosted glass is cleared.
         /// </summary>
         private void UpdateTransparencySettings(Material source, EltadorRenderMaterial eltadorRenderMaterial)
         {
             UpdateTransparencyTexture(source, eltadorRenderMaterial);
             eltadorRenderMaterial.Opacity = source.GetOpacity();
             eltadorRenderMaterial.IndexOfRefraction = source.IndexOfRefraction;
+            eltadorRenderMaterial.IsSolidGlass = false;
             eltadorRenderMaterial.TintColor = source.GetTintColor();
         }
 
@@ -899,7 +900,7 @@ namespace Eltador.Rhino.Plugin.Materials
 
             //ignore .DDS textures because they are not supported by the renderer
             var extension = Path.GetExtension(texture.FileName);
-            if (extension == ".dds")
+            if (string.Equals(extension, ".dds", StringComparison.OrdinalIgnoreCase))
             {
                 return null;
             }

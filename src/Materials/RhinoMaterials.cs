@@ -74,9 +74,12 @@ namespace Eltador.Rhino.Plugin.Materials
 
         protected override void Dispose(bool disposing)
         {
-            // Because the RenderContent events are static, they keep this instance reachable and
-            // keep calling it while bound; unbinding here stops that.
+            // Because the RenderContent and document events are static or outlive this instance,
+            // they keep it reachable and keep calling it while bound; unbinding here stops that.
             RemoveEventBindings();
+            RhinoDoc.BeginOpenDocument -= OnBeginOpenDocument;
+            _documents.DocumentOpening -= OnDocumentOpening;
+            _documents.DocumentClosing -= OnDocumentClosing;
         }
 
         private void AddEventBindings()

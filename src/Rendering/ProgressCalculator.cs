@@ -78,6 +78,12 @@ public class ProgressCalculator
     private int CalculateTotalProgress(int numFinished)
     {
         var total = _operationCount + _objectCount + _materialCount;
+        // With nothing to count there is nothing left to do.
+        if (total == 0)
+        {
+            return 100;
+        }
+
         // Integer division rounds down, so 1 finished item out of 3 gives 33.
         return (numFinished * 100) / total;
     }

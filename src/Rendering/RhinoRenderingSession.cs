@@ -66,7 +66,15 @@ public class RhinoRenderingSession : ICadRenderingSession
         _documents.DocumentOpening += OnDocumentOpening;
         _currentRenderingStateProvider.CurrentStateChanged += OnCurrentRenderingStateChanged;
 
-        InitializeExportSession(document);
+        try
+        {
+            InitializeExportSession(document);
+        }
+        catch
+        {
+            Close();
+            throw;
+        }
     }
 
     private void InitializeExportSession(RhinoDocument document)

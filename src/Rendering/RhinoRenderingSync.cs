@@ -42,8 +42,8 @@ public class RhinoRenderingSync : ICadRenderingSync
 
             var session = _renderingSessionFactory.CreateRenderingSession(viewport, cancellationToken);
             
-            cancellationToken.Register(() => session.Close());
             session.Initialize(document);
+            cancellationToken.Register(() => _cadDispatcher.InvokeAsync(() => session.Close()));
             
             return session;
         });

@@ -94,17 +94,19 @@ namespace Eltador.Rhino.Plugin.RenderingSync
 
 		public ExportedModelInstance[] ChangeInstancesTransforms(List<DynamicObjectTransform> objectTransforms, ExportedModelInstance[] instancesToChange)
 		{
-			// The ids are rebuilt the same way as the instance ids being searched, so equal
-			// ExportIds match; the list stays in the same order as objectTransforms so an index
-			// found here selects the matching transform.
-			List<ExportId> transformInstanceIds =
-				objectTransforms.Select(x => new ExportId(new MeshInstanceId(x.MeshInstanceId))).ToList();
+			// Geometry and asset instance ids pair a tag with a MeshInstanceId, which compares by
+			// its Id alone, so the MeshInstanceIds are matched; the list stays in the same order as
+			// objectTransforms so an index found here selects the matching transform.
+			List<MeshInstanceId> transformInstanceIds =
+				objectTransforms.Select(x => new MeshInstanceId(x.MeshInstanceId)).ToList();
 
 			for (int i = 0; i < instancesToChange.Length; i++)
 			{
 				// Linear search per instance; with duplicate ids the first transform in the list
 				// wins.
-				int objectTransformIndex = transformInstanceIds.IndexOf(instancesToChange[i].Id);
+				int objectTransformIndex = instancesToChange[i].Id.Id is ValueTuple<string, MeshInstanceId> instanceId
+					? transformInstanceIds.IndexOf(instanceId.Item2)
+					: -1;
 				if (objectTransformIndex == -1)
 					continue;
 

@@ -2,7 +2,8 @@
  * Creates and holds the single rendering session. ExportAndStartLiveSyncAsync runs on the
  * dispatcher with the shared event queue. It wraps the given viewport in a
  * SynchronizedLiveViewport bound to that same queue, has the factory build a session, and
- * initializes it with the active document. StopAllLiveSyncAsync stops that session and forgets it.
+ * initializes it with the active document, after stopping any session still running.
+ * StopAllLiveSyncAsync stops that session and forgets it.
  * The Request methods only raise async events for subscribers to handle.
  */
 using System;
@@ -44,6 +45,9 @@ public class RhinoRenderingSync : ICadRenderingSync
         ExportTarget exportTarget,
         CancellationToken cancellationToken)
     {
+        // A session that is still running is stopped first, so only one is ever kept.
+        await StopAllLiveSyncAsync();
+
         return await _dispatcher.InvokeAndFlushAsync(
             _eventQueue,
             () =>

@@ -15,7 +15,7 @@ namespace Eltador.Rhino.Plugin.Toolbar
         private readonly IFileSystemProvider _fileSystemProvider;
         private readonly PlugIn _plugIn;
         private readonly ILogger _logger;
-
+        private const string ToolbarVersionSettingsKey = "ToolbarVersion";
 
         public ToolbarDeployment(IFileSystemProvider fileSystemProvider, PlugIn plugIn, ILogger logger)
         {
@@ -54,7 +54,9 @@ namespace Eltador.Rhino.Plugin.Toolbar
                 if (ShouldDeleteStagedToolbarFile(lastUsedVersion, runningVersion))
                 {
                     _logger.LogInformation("Official toolbar has changed, reset toolbar configuration.");
-                    DeleteStagedToolbarFile();
+                    // On failure the previous version is put back, so the next start tries again.
+                    if (!DeleteStagedToolbarFile())
+                        _plugIn.Settings.SetString(ToolbarVersionSettingsKey, lastUsedVersion);
                 }
 
                 if (EnvironmentSettings.IsMacOs)
@@ -92,7 +94,6 @@ namespace Eltador.Rhino.Plugin.Toolbar
         private void TouchLastUsedVersion(out string lastUsedVersion, out string runningVersion)
         {
             runningVersion = GetVersionOfOfficialToolbar();
-            const string ToolbarVersionSettingsKey = "ToolbarVersion";
             lastUsedVersion = _plugIn.Settings.GetString(ToolbarVersionSettingsKey, null);
             _plugIn.Settings.SetString(ToolbarVersionSettingsKey, runningVersion);
         }
@@ -112,19 +113,21 @@ namespace Eltador.Rhino.Plugin.Toolbar
             return !StringComparer.OrdinalIgnoreCase.Equals(lastUsedVersion, runningVersion);
         }
 
-        private void DeleteStagedToolbarFile()
+        private bool DeleteStagedToolbarFile()
         {
             var stagedRuiPath = GetPathToStagedToolbar();
             if (!File.Exists(stagedRuiPath))
-                return;
+                return true;
 
             try
             {
                 File.Delete(stagedRuiPath);
+                return true;
             }
-            catch
+            catch (Exception ex)
             {
-                // Empty on purpose
+                _logger.LogException(ex);
+                return false;
             }
         }
 

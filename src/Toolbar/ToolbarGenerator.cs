@@ -282,7 +282,7 @@ namespace Eltador.Rhino.Plugin.Toolbar
                     var lightElement = xmlDocument.CreateElement("light");
                     var doc = new XmlDocument();
                     doc.Load(Path.Combine(specialPaths!.ResourcesDirectory, nameWithSvgExtension));
-                    lightElement.InnerXml = doc.OuterXml;
+                    lightElement.InnerXml = doc.DocumentElement.OuterXml;
                     iconElement.AppendChild(lightElement);
                     icons.AppendChild(iconElement);
                 }
@@ -352,6 +352,7 @@ namespace Eltador.Rhino.Plugin.Toolbar
                 {
                     using var resized = bitmap.Resize(new SKImageInfo(size, size), SKFilterQuality.High);
                     canvas.DrawBitmap(resized, offset, 0);
+                    bitmap.Dispose();
                     offset += size;
                 }
 

@@ -23,6 +23,7 @@ namespace Eltador.Rhino.Plugin.UserInterface
         private readonly IFileSystemProvider _fileSystemProvider;
         private readonly PlugIn _plugIn;
         private readonly ILogger _logger;
+        private const string ToolbarVersionKey = "ToolbarVersion";
 
         public ToolbarDeployment(IFileSystemProvider fileSystemProvider, PlugIn plugIn, ILogger logger)
         {
@@ -60,7 +61,11 @@ namespace Eltador.Rhino.Plugin.UserInterface
                 if (ShouldDeleteStagedToolbarFile(lastUsedVersion, runningVersion))
                 {
                     _logger.LogInformation("Official toolbar has changed, reset toolbar configuration.");
-                    DeleteStagedToolbarFile();
+                    if (!DeleteStagedToolbarFile())
+                    {
+                        // The previous version is put back, so the next start tries the reset again.
+                        _plugIn.Settings.SetString(ToolbarVersionKey, lastUsedVersion);
+                    }
                 }
 
                 if (EnvironmentSettings.IsMacOs)
@@ -106,11 +111,10 @@ namespace Eltador.Rhino.Plugin.UserInterface
             // The shipped .rui file's content hash serves as its version, so any edit to the
             // shipped file counts as a new version.
             runningVersion = GetVersionOfOfficialToolbar();
-            const string key = "ToolbarVersion";
             // The old value is read before the new one is written. In the reverse order the two
             // values would always match and no reset would ever happen.
-            lastUsedVersion = _plugIn.Settings.GetString(key, null);
-            _plugIn.Settings.SetString(key, runningVersion);
+            lastUsedVersion = _plugIn.Settings.GetString(ToolbarVersionKey, null);
+            _plugIn.Settings.SetString(ToolbarVersionKey, runningVersion);
         }
 
         private string GetVersionOfOfficialToolbar()
@@ -135,21 +139,26 @@ namespace Eltador.Rhino.Plugin.UserInterface
             return !StringComparer.OrdinalIgnoreCase.Equals(lastUsedVersion, runningVersion);
         }
 
-        private void DeleteStagedToolbarFile()
+        /// <summary>
+        /// False when the staged copy is there but could not be deleted.
+        /// </summary>
+        private bool DeleteStagedToolbarFile()
         {
             var stagedToolbarPath = GetPathToStagedToolbar();
             if (!System.IO.File.Exists(stagedToolbarPath))
             {
-                return;
+                return true;
             }
 
             try
             {
                 System.IO.File.Delete(stagedToolbarPath);
+                return true;
             }
-            catch
+            catch (Exception e)
             {
-                // ignored
+                _logger.LogException(e);
+                return false;
             }
         }
 

@@ -268,8 +268,9 @@ namespace Eltador.Rhino.Plugin.UserInterface
                     var lightTheme = xmlDocument.CreateElement("light");
                     var svgDocument = new XmlDocument();
                     svgDocument.Load(Path.Combine(specialPaths.ResourcesDirectory, name));
-                    // The SVG markup is embedded inline under the light element.
-                    lightTheme.InnerXml = svgDocument.OuterXml;
+                    // The SVG markup is embedded inline under the light element, without any XML
+                    // declaration the file starts with.
+                    lightTheme.InnerXml = svgDocument.DocumentElement.OuterXml;
                     icon.AppendChild(lightTheme);
 
                     icons.AppendChild(icon);
@@ -349,6 +350,7 @@ namespace Eltador.Rhino.Plugin.UserInterface
                     // resampling.
                     using var resizedBmp = bmp.Resize(new SKImageInfo(size, size), new SKSamplingOptions(SKCubicResampler.Mitchell));
                     canvas.DrawBitmap(resizedBmp, offset, 0);
+                    bmp.Dispose();
                     offset += size;
                 }
 

@@ -156,6 +156,30 @@ public class CommandsTests
 		}
 	}
 
+	[Fact]
+	public void AnAsyncCommandsErrorIsShownInAMessageBox()
+	{
+		var previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+		PluginHost.Open("units Meters\n");
+		try
+		{
+			// No preview cache folder: listing it fails inside the command's task.
+			Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "eltador-tests", Guid.NewGuid().ToString("N")));
+
+			var output = Capture(text =>
+			{
+				Assert.Equal(Result.Success, PluginHost.Run("EltadorDeletePreviewPicturesCommand"));
+				Until(() => text().Contains(Texts.Shared_GenericError_Title));
+			});
+
+			Assert.Contains($"[{Texts.Shared_GenericError_Title}] (Error)", output);
+		}
+		finally
+		{
+			Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
+		}
+	}
+
 	private static void Until(Func<bool> condition)
 	{
 		var limit = Stopwatch.StartNew();

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using Eltador.Bootstrapping;
 using Eltador.Cad.Documents;
 using Eltador.Cad.EmbeddedData;
 using Eltador.Rhino.Plugin.EmbeddedData;
@@ -27,6 +28,11 @@ public class DocumentsTests
 		EventHandler<ActiveDocumentChangedEventArgs> active = (_, e) => events.Enqueue(("active", e.ActiveDocument, e.ActiveDocument.Name));
 		EventHandler<DocumentRenamedEventArgs> renamed = (_, e) => events.Enqueue(("renamed", e.Document, e.Document.Name));
 		EventHandler<DocumentClosedEventArgs> closed = (_, e) => events.Enqueue(("closed", e.Document, e.Document.Name));
+		// The plug-in's own parts hear of a close first, while the document is still open.
+		var rhinoDocuments = PluginHost.Services.Resolve<Documents.IRhinoDocuments>();
+		bool? closedWhenClosing = null;
+		EventHandler<Documents.DocumentClosingEventArgs> closing = (_, e) => closedWhenClosing = ((Documents.RhinoDocument)e.Document).IsClosed;
+		rhinoDocuments.DocumentClosing += closing;
 		documents.DocumentOpened += opened;
 		documents.ActiveDocumentChanged += active;
 		documents.DocumentRenamed += renamed;
@@ -48,6 +54,7 @@ public class DocumentsTests
 			Assert.Equal(new[] { "opened lifecycle", "active lifecycle", "renamed renamed", "closed renamed" },
 				events.Where(e => e.Document == tracked).Select(e => e.Kind + " " + e.Name));
 			Assert.Equal(newPath, tracked.Filepath);
+			Assert.False(closedWhenClosing);
 			Assert.True(tracked.IsClosed);
 			Assert.Null(documents.ActiveDocument);
 			Assert.DoesNotContain(tracked, documents.GetAllDocuments());
@@ -59,6 +66,7 @@ public class DocumentsTests
 			documents.ActiveDocumentChanged -= active;
 			documents.DocumentRenamed -= renamed;
 			documents.DocumentClosed -= closed;
+			rhinoDocuments.DocumentClosing -= closing;
 		}
 	}
 

@@ -250,6 +250,36 @@ public class MaterialsTests
 		Assert.Equal(EltadorRenderMaterial.CurrentVersion, Eltador("Old").Version);
 	}
 
+	/// <summary>The host hands a native material to an Eltador one when the user changes its type (MatchData): a frosted
+	/// glass becomes solid glass, and a plain material matched after it is no longer.</summary>
+	[Fact]
+	public void AMaterialChangedIntoAnEltadorMaterialTakesOverTheNativeKind()
+	{
+		PluginHost.Open("""
+			units Meters
+			rendermaterial "Frosted glass" type=pbr
+			rendermaterial "Red paint" type=pbr
+			""");
+		var native = RhinoDoc.ActiveDoc.RenderMaterials.ToList();
+		var material = new EltadorRenderMaterial();
+
+		material.MatchData(native.Single(m => m.Name == "Frosted glass"));
+		Assert.True(material.IsSolidGlass);
+		material.MatchData(native.Single(m => m.Name == "Red paint"));
+		Assert.False(material.IsSolidGlass);
+	}
+
+	[Fact]
+	public void ADefaultNameGivenInADocumentNotYetCachedIsNoLongerProposed()
+	{
+		var doc = OpenGarden();
+		var cache = new EltadorRenderMaterialNameCache();
+
+		cache.Change(doc, new EltadorRenderMaterial { Name = "Eltador" });
+
+		Assert.Equal("Eltador (1)", cache.GetNameProposal(doc));
+	}
+
 	[Fact]
 	public void SanitizingCutsALongNameAndValidationCountsTheNamesInUse()
 	{

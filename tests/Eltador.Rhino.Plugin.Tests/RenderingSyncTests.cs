@@ -131,6 +131,21 @@ public sealed class RenderingSyncTests : IDisposable
 		Assert.Single(Geometries(second.Last<IFlatWorldHandle>("world")));
 	}
 
+	[Fact]
+	public void ASecondStartStopsTheFirstSession()
+	{
+		Start();
+		var second = new RecordingViewport();
+		var restarted = PluginHost.Wait(PluginHost.Cad.RenderingSync.ExportAndStartLiveSyncAsync(second, ExportTarget.Envision, CancellationToken.None));
+		int restartedAt = _viewport.Calls.Count;
+
+		Delete("Floor");
+		Deliver(restarted);
+
+		Assert.Equal(restartedAt, _viewport.Calls.Count);
+		Assert.Equal(2, Geometries(second.Last<IFlatWorldHandle>("world")).Count);
+	}
+
 	[Theory]
 	[InlineData("EltadorStartCommand", ExportTarget.LiveLink)]
 	[InlineData("EnvisionLiveLinkStartCommand", ExportTarget.Envision)]

@@ -39,6 +39,26 @@ public class ToolbarTests
 		}
 	}
 
+	[Fact]
+	public void AnSvgIconThatStartsWithAnXmlDeclarationIsEmbedded()
+	{
+		var icon = Path.Combine(new SpecialPaths().ResourcesDirectory, "about.svg");
+		var original = File.ReadAllText(icon);
+		File.WriteAllText(icon, "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n" + original);
+		try
+		{
+			// The toolbar is read back as the host reads the written .rui.
+			var toolbar = new XmlDocument();
+			toolbar.LoadXml(new ToolbarGenerator(8, RuntimeInformation.IsOSPlatform(OSPlatform.OSX)).GenerateXmlToolbar().OuterXml);
+
+			Assert.NotNull(toolbar.SelectSingleNode("/RhinoUI/icons/icon[@name='about.svg']/light/*"));
+		}
+		finally
+		{
+			File.WriteAllText(icon, original);
+		}
+	}
+
 	[Theory]
 	[InlineData(null, true)] // first load: nothing recorded yet
 	[InlineData("0F0F0F0F", true)] // the .rui changed since the last load

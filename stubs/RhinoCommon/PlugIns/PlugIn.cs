@@ -139,6 +139,7 @@ namespace Rhino.PlugIns
 	public enum LoadReturnCode
 	{
 		Success = 1,
+		ErrorNoDialog = 3,
 	}
 }
 
