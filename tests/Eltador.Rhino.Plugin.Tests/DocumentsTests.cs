@@ -31,7 +31,7 @@ public class DocumentsTests
 		// The plug-in's own parts hear of a close first, while the document is still open.
 		var rhinoDocuments = PluginHost.Services.Resolve<Documents.IRhinoDocuments>();
 		bool? closedWhenClosing = null;
-		EventHandler<Documents.DocumentClosingEventArgs> closing = (_, e) => closedWhenClosing = ((Documents.RhinoDocument)e.Document).IsClosed;
+		EventHandler<Documents.DocumentClosingEventArgs> closing = (_, e) => closedWhenClosing = e.Document.IsClosed;
 		rhinoDocuments.DocumentClosing += closing;
 		documents.DocumentOpened += opened;
 		documents.ActiveDocumentChanged += active;
