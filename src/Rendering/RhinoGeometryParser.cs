@@ -25,7 +25,7 @@ public class RhinoGeometryParser
     {
         // Starts the root with a single child: an empty lights container with an identity
         // transform, whose definition uses the same special id.
-        var lightsRootDefinition = new ExportedModelInstance()
+        var lightsContainerInstance = new ExportedModelInstance()
         {
             Id = ExportId.SpecialLightsContainer,
             Definition = new ExportedModelDefinition()
@@ -46,7 +46,7 @@ public class RhinoGeometryParser
                 Id = ExportId.SpecialRootDefinition,
                 SubInstances = new ExportedModelInstance[]
                 {
-                    lightsRootDefinition,
+                    lightsContainerInstance,
                 },
             },
             Transformation = GetWorldTransformation(modelUnitSystem),

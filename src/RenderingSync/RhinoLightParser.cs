@@ -123,11 +123,11 @@ namespace Eltador.Rhino.Plugin.RenderingSync
 			position += (lightGeometry.Width.ToGlm() / 2);
 			dvec3 lengthVector = lightGeometry.Length.ToGlm();
 			dvec3 widthVector = lightGeometry.Width.ToGlm();
-			dvec3 rotationBasedOnLength = lightGeometry.Direction.ToGlm();
+			dvec3 directionVector = lightGeometry.Direction.ToGlm();
 			// Axes are the normalized length, width and direction, with the centre as translation;
 			// their orthogonality is taken from the light's vectors as given.
 			var worldTransformMatrix =
-				new dmat4(lengthVector.Normalized, widthVector.Normalized, rotationBasedOnLength.Normalized, position);
+				new dmat4(lengthVector.Normalized, widthVector.Normalized, directionVector.Normalized, position);
 			return (rectangularLight, worldTransformMatrix);
 		}
 

@@ -571,16 +571,16 @@ public class RhinoRenderingSession : IRhinoRenderingSession
             rhinoDocument.VerifyAccess();
 
             var document = rhinoDocument.Document;
-            var assetRepository = new AssetModificator(document, _assetDefinitionCache, progress, currentState.Session.WorldContext);
-            assetRepository.ValidateTransformations(operations);
-            assetRepository.AddOperations(operations);
+            var assetModificator = new AssetModificator(document, _assetDefinitionCache, progress, currentState.Session.WorldContext);
+            assetModificator.ValidateTransformations(operations);
+            assetModificator.AddOperations(operations);
 
             var transactionName = Eltador.Localization.Assets.Modification_ModifyAssets_Title;
 
             return RhinoUndo.ExecuteWithUndo(
                 document: document,
                 name: transactionName,
-                action: () => ChangeWorld(assetRepository, operations),
+                action: () => ChangeWorld(assetModificator, operations),
                 onClosing: null,
                 onUndoRedo: () =>
                 {

@@ -117,26 +117,26 @@ public class SectionPlaneCache
 
         foreach (var clippingPlane in addedOrModified)
         {
-            var staticId = clippingPlane.Id;
+            var clippingPlaneId = clippingPlane.Id;
 
             // A plane that is turned off is dropped from the cache, so it no longer counts for any
             // viewport.
             if (!clippingPlane.IsEnabled)
             {
-                _allSectionPlanes.Remove(staticId);
+                _allSectionPlanes.Remove(clippingPlaneId);
                 continue;
             }
 
             var parsedPlanes = _planeParser.ParseClippingPlane(clippingPlane, _rhinoDoc);
             var cachedSectionPlane = new CachedSectionPlane
             {
-                Id = staticId,
+                Id = clippingPlaneId,
                 SectionPlanes = parsedPlanes,
                 ViewportIds = clippingPlane.ViewIds.ToArray(),
                 SectionPlaneNumber = _runningSectionPlaneCount,
             };
             // Overwrites any earlier entry with the same id, so each id is cached at most once.
-            _allSectionPlanes[staticId] = cachedSectionPlane;
+            _allSectionPlanes[clippingPlaneId] = cachedSectionPlane;
             ++_runningSectionPlaneCount;
         }
 
