@@ -14,7 +14,6 @@ using GlmSharp;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using RGuid = System.Guid;
 
 namespace Eltador.Rhino.Plugin.Assets
 {
@@ -107,7 +106,7 @@ namespace Eltador.Rhino.Plugin.Assets
             // X inverse makes the final instance transform exactly world: world * X⁻¹ * X = world.
             var convertedTransformation = world * objectToModify.InstanceXform.ToGlm().Inverse;
 
-            var didTransform = _document.Objects.Transform(objectToModify, convertedTransformation.ToTransform(), deleteOriginal: true) != RGuid.Empty;
+            var didTransform = _document.Objects.Transform(objectToModify, convertedTransformation.ToTransform(), deleteOriginal: true) != Guid.Empty;
             if (!didTransform)
             {
                 throw new InvalidOperationException($"Asset {objectToModify} could not be transformed.");
@@ -140,7 +139,7 @@ namespace Eltador.Rhino.Plugin.Assets
             if (treePath.PathFromRootToLeaf.Length < 1 ||
                 treePath.PathFromRootToLeaf[^1].Id is not ITuple { Length: 2 } objectIdents1 ||
                 objectIdents1[0] is not string objectType1 ||
-                objectIdents1[1] is not RGuid meshObjectId ||
+                objectIdents1[1] is not Guid meshObjectId ||
                 !objectType1.Equals(RhinoGeometryParser.AssetInternalDefinitionInstance))
             {
                 throw new ArgumentException("Asset not defined with correct entity path.");
