@@ -53,10 +53,9 @@ namespace Eltador.Rhino.Plugin.Assets
 
         private void OnEndOpenDocument(object sender, DocumentOpenEventArgs e)
         {
-            var document = e.Document;
             // A full scan replaces whatever map was stored for this serial number, including an
             // empty one left by OnNewDocument.
-            CacheAssetDefinitions(document);
+            CacheAssetDefinitions(e.Document);
         }
 
         private void OnCloseDocument(object sender, DocumentEventArgs e)

@@ -93,13 +93,12 @@ namespace Eltador.Rhino.Plugin.Assets
 
         private void ModifyObjectTransform(dmat4 operationTransformation, MeshObject assetMesh, InstanceObject objectToModify)
         {
-            double geometryScalingFactor;
             var instanceUnitScalingFactor = EltadorAssetManager.GetUnitScalingFactor(assetMesh);
             // The unit scale stored on the mesh when the definition was built takes priority. A
             // definition built in a millimetre model and later edited in a metre model is
             // therefore divided by 1 and then scaled by 0.001. Only a mesh without a readable
             // stored scale falls back to the current document scaling.
-            geometryScalingFactor = instanceUnitScalingFactor ?? DocumentScaling;
+            var geometryScalingFactor = instanceUnitScalingFactor ?? DocumentScaling;
 
             var world = TransformIntoRhinoWorld(operationTransformation, geometryScalingFactor, DocumentScaling);
             // Rhino applies the matrix on top of the existing instance transform X. Multiplying by

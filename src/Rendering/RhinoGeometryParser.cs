@@ -221,7 +221,7 @@ public class RhinoGeometryParser
             IsLayerVisible = true,
         };
 
-        var definition = new ExportedModelDefinition
+        return new ExportedModelDefinition
         {
             Id = meshDefinitionId,
             Content = new ExportedGeometry
@@ -229,7 +229,6 @@ public class RhinoGeometryParser
                 Faces = new[] { face },
             },
         };
-        return definition;
     }
 
     public bool TryParseAssetInstance(MeshInstance meshInstance, global::Rhino.DocObjects.ObjectAttributes? attributes, IReadOnlyDictionary<System.Guid, ExportedModelDefinition> assetDefinitions, out ExportedModelInstance? instance)

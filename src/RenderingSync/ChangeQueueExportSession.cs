@@ -731,7 +731,7 @@ namespace Eltador.Rhino.Plugin.RenderingSync
                 }
 
                 // Regular geometry
-                var     addedGeometryDefinition = _geometryParser.ParseGeometryDefinition(definitionId, newMesh.SingleMesh);
+                var addedGeometryDefinition = _geometryParser.ParseGeometryDefinition(definitionId, newMesh.SingleMesh);
                 _geometryDefinitions[definitionId] = addedGeometryDefinition;
                 if (_world.TryGetDefinition(addedGeometryDefinition.Id, out var currentGeometryDefinition))
                 {

@@ -196,7 +196,7 @@ namespace Eltador.Rhino.Plugin.RenderingSync
 				double fallbackScaling = RhinoMath.UnitScale(UnitSystem.Meters, documentUnit);
 				dmat4 transformation = GetTransformation(rhinoObj, fallbackScaling);
 
-				System.Guid meshId = ((ModelComponent)rhinoObj).Id;
+				System.Guid meshId = rhinoObj.Id;
 
 				// Three nested levels share one mesh id: an outer definition, a single inner
 				// instance carrying the asset transform, and an inner definition whose content is
@@ -219,7 +219,7 @@ namespace Eltador.Rhino.Plugin.RenderingSync
 								Id = new ExportId((AssetInternalDefinition, meshId)),
 								Content = new ExportedAsset { Id = asset.AssetId, Source = asset.SourceType }
 							},
-							IsReadonly = ((ModelComponent)rhinoObj).IsReference
+							IsReadonly = rhinoObj.IsReference
 						}
 					}
 				};
@@ -334,7 +334,7 @@ namespace Eltador.Rhino.Plugin.RenderingSync
 			
 			(string[] names, string[] instanceIds) = ParseAncestry(meshInstance);
 
-			var exportedInstance = new ExportedModelInstance
+			return new ExportedModelInstance
 			{
 				Id = new ExportId((GeometryInstance, new MeshInstanceId(meshInstance.InstanceId, meshInstance.ParentId))),
 				SceneHierarchyPath = names.Concat(new[] { GetName(meshInstance.ObjectAttributes) }).ToArray(),
@@ -349,7 +349,6 @@ namespace Eltador.Rhino.Plugin.RenderingSync
 				Transformation = meshInstance.Transform.ToGlm(),
 				AssetParametricOptionsData = string.Empty,
 			};
-			return exportedInstance;
 		}
 		
 		/// <summary>

@@ -28,10 +28,9 @@ namespace Eltador.Rhino.Plugin.RenderingSync
 			// id.
 			global::Rhino.DocObjects.RhinoObject lightEntity = rhinoDoc.Objects.FindId(lightData.Id);
 			string persistentId = lightEntity.Attributes.ObjectId.ToString();
-			(ExportedLight, dmat4) creationResult =
+			(ExportedLight exportedLight, dmat4 worldTransformMatrix) =
 				CreateExportedLight(rhinoDoc.ModelUnitSystem, lightData, persistentId);
 
-			(ExportedLight exportedLight, dmat4 worldTransformMatrix) = creationResult;
 			var lightDefinition = new ExportedModelDefinition
 			{
 				Id = lightId,

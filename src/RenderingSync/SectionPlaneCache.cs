@@ -140,8 +140,7 @@ public class SectionPlaneCache
             ++_runningSectionPlaneCount;
         }
 
-        var didUpdate = UpdateLatestSectionPlanes();
-        return didUpdate;
+        return UpdateLatestSectionPlanes();
     }
 
     private bool IsClippingViewport(CachedSectionPlane cachedSectionPlane)

@@ -186,8 +186,7 @@ namespace Eltador.Rhino.Plugin.Views
 					.SelectMany(nativePlane => _clippingPlaneParser.ParseClippingPlaneObject(nativePlane, doc.Document))
 					.ToList();
 
-				var planes = ViewSectionPlanes.CreateFromSectionPlanes(clippingPlaneEltadorPlanes.ToArray());
-				return planes;
+				return ViewSectionPlanes.CreateFromSectionPlanes(clippingPlaneEltadorPlanes.ToArray());
 			});
 		}
 

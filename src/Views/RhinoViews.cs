@@ -139,8 +139,7 @@ namespace Eltador.Rhino.Plugin.Views
 
 		private void OnDocumentClosing(object sender, DocumentClosingEventArgs e)
 		{
-			ICadDocument document = e.Document;
-			_viewsOfOpenDocuments.Remove(document);
+			_viewsOfOpenDocuments.Remove(e.Document);
 		}
 
 		void OnIdle(object sender, EventArgs eventArgs)
