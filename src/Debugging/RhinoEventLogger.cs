@@ -117,7 +117,7 @@ namespace Eltador.Rhino.Plugin.Debugging
 
 			while (true)
 			{
-				var returnType = content switch
+				var contentKind = content switch
 				{
 					RenderMaterial => "Material",
 					RenderTexture => "Texture",
@@ -125,7 +125,7 @@ namespace Eltador.Rhino.Plugin.Debugging
 					_ => "Content",
 				};
 
-				result.Append($"{returnType} {content.TypeName} ({content.Id} / {content.Name})");
+				result.Append($"{contentKind} {content.TypeName} ({content.Id} / {content.Name})");
 
 				content = content.Parent;
 

@@ -135,20 +135,20 @@ namespace Eltador.Rhino.Plugin.Documents
 
             // Merge opens were skipped above, so only full opens are recorded. Add throws if the
             // serial number is already loading.
-            uint documentPointer = e.Document.RuntimeSerialNumber;
+            uint documentRuntimeNumber = e.Document.RuntimeSerialNumber;
             RhinoDocument newDocument = new(e.Document);
-            _loadingDocuments.Add(documentPointer, newDocument);
+            _loadingDocuments.Add(documentRuntimeNumber, newDocument);
         }
 
         private void RhinoDocOnEndOpenDocument(object sender, DocumentOpenEventArgs e)
         {
-            uint documentPointer = e.Document.RuntimeSerialNumber;
+            uint documentRuntimeNumber = e.Document.RuntimeSerialNumber;
             if (e.Merge)
             {
                 //Ignore Document when merging
                 return;
             }
-            if (!_loadingDocuments.TryGetValue(documentPointer, out RhinoDocument newDocument))
+            if (!_loadingDocuments.TryGetValue(documentRuntimeNumber, out RhinoDocument newDocument))
             {
                 // Reaching EndOpenDocument without a matching BeginOpenDocument is treated as an
                 // error.
@@ -156,7 +156,7 @@ namespace Eltador.Rhino.Plugin.Documents
             }
             // The document stays in _loadingDocuments until its first activation fires the open
             // events.
-            _documents.Add(documentPointer, newDocument);
+            _documents.Add(documentRuntimeNumber, newDocument);
         }
 
         private void RhinoDocOnNewDocument(object sender, DocumentEventArgs e)
@@ -168,12 +168,12 @@ namespace Eltador.Rhino.Plugin.Documents
                 return;
             }
 
-            uint documentPointer = e.Document.RuntimeSerialNumber;
+            uint documentRuntimeNumber = e.Document.RuntimeSerialNumber;
             RhinoDocument newDocument = new(e.Document);
 
             // Add Document to both lists as there will be no RhinoDocOnBeginOpenDocument triggered:
-            _loadingDocuments.Add(documentPointer, newDocument);
-            _documents.Add(documentPointer, newDocument);
+            _loadingDocuments.Add(documentRuntimeNumber, newDocument);
+            _documents.Add(documentRuntimeNumber, newDocument);
         }
 
         private void FireOpenEvents(RhinoDocument document)

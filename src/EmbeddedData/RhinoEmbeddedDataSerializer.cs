@@ -148,7 +148,7 @@ namespace Eltador.Rhino.Plugin.EmbeddedData
             }
         }
 
-        private static (ArchivableDictionary active, ArchivableDictionary inactive) CopyFromMemoryToArchive(RhinoEmbeddedDataObjectsForDocument embeddedData)
+        private static (ArchivableDictionary inactive, ArchivableDictionary active) CopyFromMemoryToArchive(RhinoEmbeddedDataObjectsForDocument embeddedData)
         {
             var archiveDict = new ArchivableDictionary();
             var archiveDictWithScopes = new ArchivableDictionary();
