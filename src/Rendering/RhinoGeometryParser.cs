@@ -198,7 +198,7 @@ public class RhinoGeometryParser
         var normals = mesh.Normals.Select(n => n.ToGlm()).ToArray();
         // UVs are kept only when there is exactly one per vertex. Otherwise every vertex gets (0,
         // 0), so the UV array still matches the points in length.
-        var defaultUvs = mesh.TextureCoordinates.Count == mesh.Vertices.Count
+        var uvs = mesh.TextureCoordinates.Count == mesh.Vertices.Count
             ? mesh.TextureCoordinates.Select(t => t.ToGlm()).ToArray()
             : Enumerable.Repeat(vec2.Zero, mesh.Vertices.Count).ToArray();
 
@@ -215,7 +215,7 @@ public class RhinoGeometryParser
             MaterialBack = ExportId.UseParentMaterial,
             Points = vertices,
             Normals = normals,
-            UvsFront = defaultUvs,
+            UvsFront = uvs,
             TriangleIndices = triangleIndices,
             IsVisible = true,
             IsLayerVisible = true,

@@ -80,12 +80,12 @@ public class RhinoLightParser
         position += lightGeometry.Width.ToGlm() / 2;
 
         
-        var lightDirectionGlm = lightGeometry.Length.ToGlm();
+        var lengthGlm = lightGeometry.Length.ToGlm();
         var widthRightGlm = lightGeometry.Width.ToGlm();
         var directionGlm = lightGeometry.Direction.ToGlm();
         
         var transformGlm =
-            new dmat4(lightDirectionGlm.Normalized, widthRightGlm.Normalized, directionGlm.Normalized, position);
+            new dmat4(lengthGlm.Normalized, widthRightGlm.Normalized, directionGlm.Normalized, position);
         
         return (exportedLight, transformGlm);
     }

@@ -61,24 +61,24 @@ public sealed class NativeViewEditor
 
         (ViewProperty, ViewPropertySetResult)[] GetResult(ViewPropertySetResult result)
         {
-            var array = new List<(ViewProperty, ViewPropertySetResult)>();
+            var results = new List<(ViewProperty, ViewPropertySetResult)>();
             if (name != null)
             {
-                array.Add((ViewProperty.Name, result));
+                results.Add((ViewProperty.Name, result));
             }
 
             if (camera != null)
             {
-                array.Add((ViewProperty.Position, result));
-                array.Add((ViewProperty.Orientation, result));
+                results.Add((ViewProperty.Position, result));
+                results.Add((ViewProperty.Orientation, result));
             }
 
             if (sunPosition != null)
             {
-                array.Add((ViewProperty.Sun, ViewPropertySetResult.PropertyIgnored));
+                results.Add((ViewProperty.Sun, ViewPropertySetResult.PropertyIgnored));
             }
 
-            return array.ToArray();
+            return results.ToArray();
         }
     }
 
@@ -132,9 +132,9 @@ public sealed class NativeViewEditor
         void SetCameraOrientation(dquat orientation)
         {
             var preRotatedOrientation = Calculator.RotateQuat(orientation, RhinoGeometryParser.WorldRotation.Transposed);
-            var dmat = preRotatedOrientation.ToMat3;
-            var direction = dmat.Column1;
-            var verticalDirection = dmat.Column2;
+            var rotationMatrix = preRotatedOrientation.ToMat3;
+            var direction = rotationMatrix.Column1;
+            var verticalDirection = rotationMatrix.Column2;
             viewportInfo.SetCameraDirection(new Vector3d(direction.x, direction.y, direction.z));
             viewportInfo.SetCameraUp(new Vector3d(verticalDirection.x, verticalDirection.y, verticalDirection.z));
         }
