@@ -393,26 +393,26 @@ namespace Eltador.Rhino.Plugin.UserInterface
         private IEnumerable<Macro> ToolbarButtonMacros()
         {
             // False only on macOS with Rhino before 8. That setup gets no spacers at all.
-            var isLegacyOrWindows = _isWindows || _rhinoMajorVersion >= 8;
+            var showSpacers = _isWindows || _rhinoMajorVersion >= 8;
             // True only on Windows with Rhino 8 or later. It adds the Envision Live Link button
             // and switches the help-text placeholder.
-            var isLegacy = _isWindows && _rhinoMajorVersion >= 8;
+            var hasEnvisionLiveLink = _isWindows && _rhinoMajorVersion >= 8;
 
             // Traced through the flags: Windows with Rhino 8 yields 12 buttons and 5 spacers,
-            // Windows with Rhino 7 yields 10 buttons and 5 spacers, and macOS with Rhino 7 yields
+            // Windows with Rhino 7 yields 11 buttons and 5 spacers, and macOS with Rhino 7 yields
             // 12 buttons and no spacers.
             yield return new("EltadorStartCommand", Localization.Commands.Start_Title, Localization.Commands.Start_HelpText, IconFilename.EltadorStart.LightModeFilename);
-            if (isLegacy)
+            if (hasEnvisionLiveLink)
             {
                 yield return new("EnvisionLiveLinkStartCommand", Localization.Commands.EnvisionLiveLink_Start_Title, Localization.Commands.EnvisionLiveLink_Start_HelpText, IconFilename.EnvisionLiveLinkStart.LightModeFilename);
             }
-            yield return new("EltadorEnableOrDisableLiveUpdatesCommand", Localization.Commands.LiveUpdates_Title, string.Format(Localization.Commands.LiveUpdates_HelpText, isLegacy ? Localization.Commands.ExportTarget_OrStringPlaceholder : "Eltador"), IconFilename.LiveUpdates.LightModeFilename);
-            yield return new("EltadorEnableOrDisableCameraSyncCommand", Localization.Commands.CameraSync_Title, string.Format(Localization.Commands.CameraSync_HelpText, isLegacy ? Localization.Commands.ExportTarget_OrStringPlaceholder : "Eltador", Constants.Rhino.BrandName), IconFilename.CameraSync.LightModeFilename);
+            yield return new("EltadorEnableOrDisableLiveUpdatesCommand", Localization.Commands.LiveUpdates_Title, string.Format(Localization.Commands.LiveUpdates_HelpText, hasEnvisionLiveLink ? Localization.Commands.ExportTarget_OrStringPlaceholder : "Eltador"), IconFilename.LiveUpdates.LightModeFilename);
+            yield return new("EltadorEnableOrDisableCameraSyncCommand", Localization.Commands.CameraSync_Title, string.Format(Localization.Commands.CameraSync_HelpText, hasEnvisionLiveLink ? Localization.Commands.ExportTarget_OrStringPlaceholder : "Eltador", Constants.Rhino.BrandName), IconFilename.CameraSync.LightModeFilename);
             if (_isMacOs)
             {
                 yield return new("EltadorOpenDocumentCommand", Localization.Commands.ActiveDocument_Title, Localization.Commands.ActiveDocument_HelpText, IconFilename.ActiveDocument.LightModeFilename);
             }
-            if (isLegacyOrWindows)
+            if (showSpacers)
             {
                 // default yields a spacer entry.
                 yield return default;
@@ -420,23 +420,23 @@ namespace Eltador.Rhino.Plugin.UserInterface
             yield return new("EltadorOpenAssetLibraryBrowserCommand", Localization.Commands.AssetLibrary_Title, string.Format(Localization.Commands.AssetLibrary_HelpText, Constants.Rhino.BrandName), IconFilename.AssetLibrary.LightModeFilename);
             yield return new("EltadorOpenMaterialLibraryCommand", Localization.Commands.MaterialLibrary_Title, Localization.Commands.MaterialLibrary_HelpText, IconFilename.MaterialLibrary.LightModeFilename);
             yield return new("EltadorOpenMaterialEditorCommand", Localization.Commands.MaterialEditor_Title, Localization.Commands.MaterialEditor_HelpText, IconFilename.MaterialEditor.LightModeFilename);
-            if (isLegacyOrWindows)
+            if (showSpacers)
             {
                 yield return default;
             }
             yield return new("EltadorOpenUploadsManagerCommand", Localization.Commands.UploadManagement_Title, Localization.Commands.UploadManagement_HelpText, IconFilename.UploadManagement.LightModeFilename);
-            if (isLegacyOrWindows)
+            if (showSpacers)
             {
                 yield return default;
             }
             yield return new("EltadorOpenGeneralSettingsCommand", Localization.Commands.GeneralSettings_Title, Localization.Commands.GeneralSettings_HelpText, IconFilename.Settings.LightModeFilename);
-            if (isLegacyOrWindows)
+            if (showSpacers)
             {
                 yield return default;
             }
             yield return new("EltadorFeedbackCommand", Localization.Feedback.Feedback_Title, Localization.Commands.Feedback_HelpText, IconFilename.Feedback.LightModeFilename);
             yield return new("EltadorAboutCommand", Localization.Commands.About_Title, Localization.Commands.About_HelpText, IconFilename.About.LightModeFilename);
-            if (isLegacyOrWindows)
+            if (showSpacers)
             {
                 yield return default;
             }
