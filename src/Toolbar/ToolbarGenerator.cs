@@ -42,7 +42,7 @@ namespace Eltador.Rhino.Plugin.Toolbar
 
             var rhinoElement = GenerateBaseRhinoElement(xmlDocument);
 
-            var assemblyDefaultLanguage = LanguageManager.CurrentLanguage;
+            var currentLanguage = LanguageManager.CurrentLanguage;
             var allMacros = new List<Macro>();
 
             var languages = LanguageManager.GetSupportedLanguages();
@@ -62,7 +62,7 @@ namespace Eltador.Rhino.Plugin.Toolbar
 
             xmlDocument.AppendChild(rhinoElement);
 
-            LanguageManager.SetLanguage(assemblyDefaultLanguage);
+            LanguageManager.SetLanguage(currentLanguage);
             return xmlDocument;
         }
 
@@ -111,7 +111,7 @@ namespace Eltador.Rhino.Plugin.Toolbar
         {
             var isDefaultLanguage = Equals(language, assemblyDefaultLanguage);
 
-            var buttonHostnameSpacerIndex = 0;
+            var spacerIndex = 0;
 
             var toolBarItem = xmlDocument.CreateElement("tool_bar")
                 .SetAttributes(
@@ -131,7 +131,7 @@ namespace Eltador.Rhino.Plugin.Toolbar
                 if (macro.CommandName == null)
                 {
                     toolBarButton.SetAttributes(
-                        ("guid", Utilities.GuidStringFromString($"ToolbarSpacer{buttonHostnameSpacerIndex++}")),
+                        ("guid", Utilities.GuidStringFromString($"ToolbarSpacer{spacerIndex++}")),
                         ("button_style", "spacer")
                     );
                 }
