@@ -115,25 +115,25 @@ namespace Eltador.Rhino.Plugin.Materials
 			return ((RenderContent)renderMaterial).TypeId == ContentUuids.DoubleSidedMaterialType;
 		}
 
-		private RenderMaterial GetBackMaterial(RenderMaterial newMaterial, out uint backMaterialId)
+		private RenderMaterial GetBackMaterial(RenderMaterial doubleSidedMaterial, out uint backMaterialId)
 		{
-			return GetChildMaterial(newMaterial, "back", out backMaterialId);
+			return GetChildMaterial(doubleSidedMaterial, "back", out backMaterialId);
 		}
 
-		private RenderMaterial GetFrontMaterial(RenderMaterial newMaterial, out uint frontMaterialId)
+		private RenderMaterial GetFrontMaterial(RenderMaterial doubleSidedMaterial, out uint frontMaterialId)
 		{
-			return GetChildMaterial(newMaterial, "front", out frontMaterialId);
+			return GetChildMaterial(doubleSidedMaterial, "front", out frontMaterialId);
 		}
 
-		private RenderMaterial GetChildMaterial(RenderMaterial newMaterial, string slotName, out uint childMaterialId)
+		private RenderMaterial GetChildMaterial(RenderMaterial doubleSidedMaterial, string slotName, out uint childMaterialId)
 		{
 			// A missing slot yields null and therefore id 0. The lookup then finds nothing and
 			// IsEltadorMaterial returns false for null, so the null child is returned as is.
-			var childMaterial = (RenderMaterial)newMaterial.FindChild(slotName);
+			var childMaterial = (RenderMaterial)doubleSidedMaterial.FindChild(slotName);
 			childMaterialId = childMaterial?.RenderHash ?? 0; // We need the original material to get the correct id.
-			if (TryGetEltadorMaterial(childMaterialId, childMaterial, out var cachedFrontMaterial))
+			if (TryGetEltadorMaterial(childMaterialId, childMaterial, out var cachedChildMaterial))
 			{
-				return cachedFrontMaterial;
+				return cachedChildMaterial;
 			}
 
 			return childMaterial;

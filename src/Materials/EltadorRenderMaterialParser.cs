@@ -354,11 +354,11 @@ namespace Eltador.Rhino.Plugin.Materials
             WindSettings windSettings = null;
             if (renderMaterial.WaterOverrideWindSettings)
             {
-                var direction = renderMaterial.WaterWindDirectionX;
-                var normalizedTopDownViewWindAngle = renderMaterial.WaterWindDirectionY;
+                var windDirectionX = renderMaterial.WaterWindDirectionX;
+                var windDirectionY = renderMaterial.WaterWindDirectionY;
                 var (intensity, normalizedAngle) =
-                    WaterParamsHelper.ConvertWindDirectionToIntensityAndNormalizedAngle(direction,
-                        normalizedTopDownViewWindAngle);
+                    WaterParamsHelper.ConvertWindDirectionToIntensityAndNormalizedAngle(windDirectionX,
+                        windDirectionY);
 
                 windSettings = new WindSettings
                 {

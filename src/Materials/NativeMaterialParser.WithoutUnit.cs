@@ -4,7 +4,6 @@ using GlmSharp;
 using Rhino.DocObjects;
 using Eltador.Rhino.Plugin.FileSystem;
 using BumpTexture = Rhino.DocObjects.Texture;
-using EmissiveTexture = Rhino.DocObjects.Texture;
 using CarpetMaterial = Eltador.Cad.Materials.CarpetMaterial;
 using ImageTexture = Eltador.Cad.Materials.ImageTexture;
 using MaskTextureTransparencySettings = Eltador.Cad.Materials.MaskTextureTransparencySettings;
@@ -435,12 +434,12 @@ namespace Eltador.Rhino.Plugin.Materials
 			};
 		}
 
-		private static BumpTexture GetDiffuseTexture(global::Rhino.DocObjects.Material material) => material.GetTexture(TextureType.Bitmap);
+		private static global::Rhino.DocObjects.Texture GetDiffuseTexture(global::Rhino.DocObjects.Material material) => material.GetTexture(TextureType.Bitmap);
 
 		private static BumpTexture GetBumpTexture(global::Rhino.DocObjects.Material material) => material.GetTexture(TextureType.Bump);
 
 		private static OpacityTexture GetOpacityTexture(global::Rhino.DocObjects.Material material) => material.GetTexture(TextureType.Transparency);
 		
-		private static EmissiveTexture GetEnvironmentTexture(global::Rhino.DocObjects.Material material) => material.GetTexture((TextureType) Enum.Parse(typeof(TextureType), "Emap"));
+		private static global::Rhino.DocObjects.Texture GetEnvironmentTexture(global::Rhino.DocObjects.Material material) => material.GetTexture((TextureType) Enum.Parse(typeof(TextureType), "Emap"));
 	}
 }

@@ -665,8 +665,8 @@ namespace Eltador.Rhino.Plugin.Materials
                 // When no roughness texture exists, the out value goes to ToTextureSlot, which
                 // maps null to the default slot, so the target's roughness texture is cleared
                 // instead of kept.
-                source.TryGetRoughnessTexture(out var textureSettings);
-                target.RoughnessTexture = ToTextureSlot(textureSettings);
+                source.TryGetRoughnessTexture(out var roughnessTexture);
+                target.RoughnessTexture = ToTextureSlot(roughnessTexture);
             }
 
             if (source.IsPhysicallyBased)
@@ -755,24 +755,24 @@ namespace Eltador.Rhino.Plugin.Materials
         /// </summary>
         private void UpdateMaskTexture(Material source, EltadorRenderMaterial target)
         {
-            if (source.TryGetOpacityTexture(out var textureSettings))
+            if (source.TryGetOpacityTexture(out var opacityTexture))
             {
-                var textureSlot = ToTextureSlot(textureSettings);
+                var textureSlot = ToTextureSlot(opacityTexture);
 
-                if (textureSettings.Enabled)
+                if (opacityTexture.Enabled)
                 {
                     target.TransparencyTexture = textureSlot;
                     return;
                 }
             }
         
-            if (source.TryGetDiffuseTexture(out var diffuseTextureSettings))
+            if (source.TryGetDiffuseTexture(out var diffuseTexture))
             {
                 // only use the diffuse alpha texture if the alpha channel has been correctly set in rhino
-                var diffuseTextureSlot = ToTextureSlot(diffuseTextureSettings);
-                if (diffuseTextureSettings.Enabled && _finderSession.HasAlphaChannel(diffuseTextureSlot.FilePath) && source.AlphaTransparency)
+                var diffuseTextureSlot = ToTextureSlot(diffuseTexture);
+                if (diffuseTexture.Enabled && _finderSession.HasAlphaChannel(diffuseTextureSlot.FilePath) && source.AlphaTransparency)
                 {
-                    target.TransparencyTexture = ToTextureSlot(diffuseTextureSettings);
+                    target.TransparencyTexture = ToTextureSlot(diffuseTexture);
                 }
             }
         }

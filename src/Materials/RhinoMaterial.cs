@@ -32,7 +32,7 @@ namespace Eltador.Rhino.Plugin.Materials
     public class RhinoMaterial : IRhinoMaterial
     {
         private readonly EltadorRenderMaterialParser _materialParser;
-        private readonly CadMaterialParser _cadNativeMaterialParser;
+        private readonly CadMaterialParser _cadMaterialParser;
         private readonly IFileFinderSessionFactory _fileFinderSessionFactory;
         private readonly ICadDispatcher _dispatcher;
 
@@ -56,14 +56,14 @@ namespace Eltador.Rhino.Plugin.Materials
             Documents.RhinoDocument document,
             EltadorRenderMaterial eltadorRenderMaterial,
             EltadorRenderMaterialParser materialParser,
-            CadMaterialParser cadNativeMaterialParser,
+            CadMaterialParser cadMaterialParser,
             IFileFinderSessionFactory fileFinderSessionFactory,
             ICadDispatcher dispatcher,
             ISynchronizedEventQueue eventQueue,
             ILogger logger)
         {
             _materialParser = materialParser;
-            _cadNativeMaterialParser = cadNativeMaterialParser;
+            _cadMaterialParser = cadMaterialParser;
             _fileFinderSessionFactory = fileFinderSessionFactory;
             _dispatcher = dispatcher;
             _eventQueue = eventQueue;
@@ -117,7 +117,7 @@ namespace Eltador.Rhino.Plugin.Materials
                 RhinoUndo.ExecuteMaterialModificationWithUndo(RhinoDocument.Document, eltadorRenderMaterial,
                     undoRecordDescription, () =>
                     {
-                        _cadNativeMaterialParser.UpdateRenderMaterial(eltadorRenderMaterial, data);
+                        _cadMaterialParser.UpdateRenderMaterial(eltadorRenderMaterial, data);
                     });
             }, DispatchSource.ExternalApi);
 
