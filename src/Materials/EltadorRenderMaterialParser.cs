@@ -183,14 +183,14 @@ namespace Eltador.Rhino.Plugin.Materials
         private void UpdateMaterialWithVersionMigration(EltadorRenderMaterial renderMaterial)
         {
             // Materials at version 5 or later are returned untouched and nothing is logged.
-            if (renderMaterial.Version >= 5)
+            if (renderMaterial.Version >= EltadorRenderMaterial.CurrentVersion)
             {
                 return;
             }
 
             // Each step reads the result of the earlier ones; for example, the self-illumination
             // step checks for MaterialType.Default before step 4 redefines material types.
-            for (var version = renderMaterial.Version; version < 5; version++)
+            for (var version = renderMaterial.Version; version < EltadorRenderMaterial.CurrentVersion; version++)
             {
                 VersionMigrationUpdateActions[version](renderMaterial);
             }
@@ -198,7 +198,7 @@ namespace Eltador.Rhino.Plugin.Materials
             // Logged before UpdateVersion, so the message still shows the stored version as the
             // starting point.
             _logger.LogInformation(
-                $"Updating \"{renderMaterial.Name}\" from version {renderMaterial.Version} to {5}.");
+                $"Updating \"{renderMaterial.Name}\" from version {renderMaterial.Version} to {EltadorRenderMaterial.CurrentVersion}.");
 
             renderMaterial.UpdateVersion();
         }
