@@ -112,7 +112,7 @@ namespace Eltador.Rhino.Plugin.Materials
 		private bool IsDoubleSidedMaterial(RenderMaterial renderMaterial)
 		{
 			// Rhino returns the same type id for general double sided materials and Eltador double sided materials.
-			return ((RenderContent)renderMaterial).TypeId == ContentUuids.DoubleSidedMaterialType;
+			return renderMaterial.TypeId == ContentUuids.DoubleSidedMaterialType;
 		}
 
 		private RenderMaterial GetBackMaterial(RenderMaterial doubleSidedMaterial, out uint backMaterialId)
